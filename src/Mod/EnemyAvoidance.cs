@@ -1,0 +1,16 @@
+using UnityEngine;
+namespace Flinch.Mod;
+public sealed class EnemyAvoidance
+{
+    readonly Transform body;
+    readonly CartBypass bypass;
+    Vector3 goal;
+    public EnemyAvoidance(Transform body) { this.body = body; bypass = new(body, allowCrouch: true); }
+    public void Reset() => bypass.Reset();
+    public Vector3 Resolve(Vector3 velocity, float dt)
+    {
+        // The goal stays fixed during a bypass, so the detour does not chase the turning velocity.
+        if (!bypass.Active) goal = body.position + velocity.normalized * 8;
+        return bypass.Resolve(body.position, goal, velocity, dt);
+    }
+}
