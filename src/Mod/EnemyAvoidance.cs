@@ -5,7 +5,7 @@ public sealed class EnemyAvoidance
     readonly Transform body;
     readonly CartBypass bypass;
     Vector3 goal;
-    public EnemyAvoidance(Transform body) { this.body = body; bypass = new(body, allowCrouch: true); }
+    public EnemyAvoidance(Transform body) { this.body = body; bypass = new(body, enemies: true); }
     public void Reset() => bypass.Reset();
     public Vector3 Resolve(Vector3 velocity, float dt)
     {
