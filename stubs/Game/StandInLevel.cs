@@ -10,8 +10,13 @@ public static class StandInLevel
     // The host player, at the origin.
     public static PlayerAvatar Player;
 
+    // The game's content, loaded once like the game's assets and kept across StandIn.Reset.
+    static GameObject content;
+    static EnemySetup[][] nativeEnemies;
+    static GameObject soul;
+
     // After StandIn.Reset: the floor, level points, directors in the Main state, the host player
-    // and the game's Resources content.
+    // and (the first time) the game's Resources content.
     public static void Build()
     {
         SemiFunc.Notices.Clear();
@@ -53,17 +58,27 @@ public static class StandInLevel
         Player = BuildPlayer();
 
         // The game's content: dormant prefabs under an inactive holder.
-        GameObject content = new GameObject("Game Resources");
-        content.SetActive(false);
-        enemyDirector.enemiesDifficulty1.Add(NativeEnemy(content, "Enemy - Pest", EnemyParent.Difficulty.Difficulty1, 0));
-        enemyDirector.enemiesDifficulty1.Add(NativeEnemy(content, "Enemy - Gnawer", EnemyParent.Difficulty.Difficulty1, 0));
-        enemyDirector.enemiesDifficulty2.Add(NativeEnemy(content, "Enemy - Prowler", EnemyParent.Difficulty.Difficulty2, 0));
-        enemyDirector.enemiesDifficulty2.Add(NativeEnemy(content, "Enemy - Howler", EnemyParent.Difficulty.Difficulty2, 0));
-        enemyDirector.enemiesDifficulty3.Add(NativeEnemy(content, "Enemy - Robe", EnemyParent.Difficulty.Difficulty3, 0));
-        // This one joins the pool only from the fourth level on.
-        enemyDirector.enemiesDifficulty3.Add(NativeEnemy(content, "Enemy - Brute", EnemyParent.Difficulty.Difficulty3, 3));
-        Handgun(content);
-        assets.enemyValuableBig = SoulValuable(content);
+        if (!content)
+        {
+            content = new GameObject("Game Resources");
+            content.SetActive(false);
+            Object.DontDestroyOnLoad(content);
+            nativeEnemies = new[]
+            {
+                new[] { NativeEnemy(content, "Enemy - Pest", EnemyParent.Difficulty.Difficulty1, 0), NativeEnemy(content, "Enemy - Gnawer", EnemyParent.Difficulty.Difficulty1, 0) },
+                new[] { NativeEnemy(content, "Enemy - Prowler", EnemyParent.Difficulty.Difficulty2, 0), NativeEnemy(content, "Enemy - Howler", EnemyParent.Difficulty.Difficulty2, 0) },
+                // Brute joins the pool only from the fourth level on.
+                new[] { NativeEnemy(content, "Enemy - Robe", EnemyParent.Difficulty.Difficulty3, 0), NativeEnemy(content, "Enemy - Brute", EnemyParent.Difficulty.Difficulty3, 3) },
+            };
+            Handgun(content);
+            soul = SoulValuable(content);
+        }
+        enemyDirector.enemiesDifficulty1.AddRange(nativeEnemies[0]);
+        enemyDirector.enemiesDifficulty2.AddRange(nativeEnemies[1]);
+        enemyDirector.enemiesDifficulty3.AddRange(nativeEnemies[2]);
+        // Enemies registered through REPOLib join each new director's lists.
+        foreach (EnemySetup registered in REPOLib.Modules.Enemies.RegisteredEnemies) REPOLib.Modules.Enemies.AddToDirector(enemyDirector, registered);
+        assets.enemyValuableBig = soul;
     }
 
     // Runs the generation of the level after levelsCompleted finished levels: a fresh generator

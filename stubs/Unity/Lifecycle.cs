@@ -306,16 +306,15 @@ namespace UnityEngine
             Coroutines.RemoveAll(r => r.done);
         }
 
-        // Unloads everything: OnDisable and OnDestroy for the live objects, then forgets them all.
+        // Unloads the scene: OnDisable and OnDestroy for every hierarchy not kept by DontDestroyOnLoad, which
+        // then is gone. Assets (objects that are not GameObjects or components) stay loaded.
         internal static void Clear()
         {
-            foreach (GameObject go in Object.Live.OfType<GameObject>().Where(g => !g.destroyed && g.transform.parentTransform is null).ToArray())
-                DestroyNow(go);
-            foreach (Object obj in Object.Live) obj.destroyed = true;
-            Object.Live.Clear();
-            behaviours.Clear();
-            Coroutines.Clear();
             destroyQueue.Clear();
+            foreach (GameObject go in Object.Live.OfType<GameObject>().Where(g => !g.destroyed && !g.kept && g.transform.parentTransform is null).ToArray())
+                DestroyNow(go);
+            Object.Live.RemoveAll(o => o.destroyed);
+            Coroutines.RemoveAll(r => r.done);
         }
     }
 }

@@ -64,9 +64,11 @@ namespace UnityEngine
         // Takes effect at the end of the current frame (after OnGUI), as in Unity.
         public static void Destroy(Object obj) => Lifecycle.QueueDestroy(obj);
 
-        // There is one scene and no scene loading here, so every object already stays loaded.
+        // The root of the target's hierarchy outlives StandIn.Reset, the stand-in's scene load.
         public static void DontDestroyOnLoad(Object target)
         {
+            GameObject go = target switch { GameObject g => g, Component c => c.gameObject, _ => null };
+            if (go is not null) go.transform.root.gameObject.kept = true;
         }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloning.Clone(original, null, null, null);
@@ -94,6 +96,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new();
         internal bool activeSelfField = true;
+        internal bool kept;
 
         public GameObject() : this("New Game Object")
         {

@@ -1,6 +1,6 @@
 // Stand-in for Unity's player loop, Time, Input, KeyCode, Random and Debug (UnityEngine): a plain
 // replacement so the plugin runs here. StandIn is the host's handle on the loop: Frame runs one frame,
-// Run runs frames for a stretch of game time, Reset unloads everything so a run starts clean.
+// Run runs frames for a stretch of game time, Reset unloads the scene so a level starts clean.
 using System;
 using System.Collections.Generic;
 using UnityEngine.AI;
@@ -39,10 +39,11 @@ namespace UnityEngine
             while (Time.timeValue < end - 1e-9) Frame();
         }
 
+        // Like a scene load: the scene's objects go, and what DontDestroyOnLoad keeps, the loaded assets
+        // and the clock stay.
         public static void Reset()
         {
             Lifecycle.Clear();
-            Time.Reset();
             Input.Reset();
             Random.Reset();
             Resources.Reset();
@@ -81,14 +82,6 @@ namespace UnityEngine
         }
 
         internal static void EndFixedStep() => inFixedStep = false;
-
-        internal static void Reset()
-        {
-            inFixedStep = false;
-            timeValue = fixedValue = 0;
-            frameCount = 0;
-            fixedDeltaTime = 0.02f;
-        }
     }
 
     public enum KeyCode
