@@ -11,7 +11,8 @@ public static class PhotonNetwork
     static readonly Player localPlayer = new Player(1, "Host");
 
     public static bool OfflineMode { get; set; } = true;
-    public static bool IsMasterClient => true;
+    // A test may make this client a non-master one.
+    public static bool IsMasterClient { get; set; } = true;
     public static Player LocalPlayer => localPlayer;
     public static Player MasterClient => localPlayer;
 
