@@ -1,0 +1,54 @@
+using Flinch.Core;
+using Flinch.Mod;
+using Photon.Pun;
+using UnityEngine;
+
+namespace Flinch.Tests.Jobs;
+
+public class SyncTests
+{
+    [Fact]
+    public void APeerReadingTheMastersStreamTakesItsStateAndKnowledge()
+    {
+        Stage.Level();
+        FlinchActor master = Stage.Summon();
+        StandIn.Run(1);
+        StandInLevel.FaceAway(master.PhysicsRoot.position);
+        Assert.True(Stage.RunUntil(() => Stage.StateOf(master) == State.Stalk, 5));
+        master.GetComponent<EnemyHealth>().Hurt(40, Vector3.forward);
+        StandIn.Frame();
+        var info = new PhotonMessageInfo(PhotonNetwork.MasterClient, PhotonNetwork.ServerTimestamp, master.photonView);
+        PhotonStream actorStream = new(true, null), cycleStream = new(true, null);
+        master.OnPhotonSerializeView(actorStream, info);
+        master.ActorRoot.GetComponent<NativePresenceCycle>().OnPhotonSerializeView(cycleStream, info);
+        try
+        {
+            // This client's own copy of the network prefab, fed by the master's streams.
+            SemiFunc.Multiplayer = true;
+            PhotonNetwork.IsMasterClient = false;
+            GameObject copy = REPOLib.Modules.NetworkPrefabs.SpawnNetworkPrefab(Plugin.Prefab, Vector3.zero, Quaternion.identity, 0, new object[] { true });
+            StandIn.Frame();
+            FlinchActor peer = copy.GetComponentInChildren<FlinchActor>();
+            NativePresenceCycle cycle = copy.GetComponent<NativePresenceCycle>();
+            Assert.False(peer.Ready);
+            info = new PhotonMessageInfo(PhotonNetwork.MasterClient, PhotonNetwork.ServerTimestamp, peer.photonView); // no transit delay
+            cycle.OnPhotonSerializeView(new PhotonStream(false, cycleStream.ToArray()), info);
+            peer.OnPhotonSerializeView(new PhotonStream(false, actorStream.ToArray()), info);
+            // What the peer would now send is what it was sent: state, timers, knowledge, health.
+            PhotonStream actorEcho = new(true, null), cycleEcho = new(true, null);
+            peer.OnPhotonSerializeView(actorEcho, info);
+            cycle.OnPhotonSerializeView(cycleEcho, info);
+            Assert.Equal(actorStream.ToArray(), actorEcho.ToArray());
+            Assert.Equal(cycleStream.ToArray(), cycleEcho.ToArray());
+            StandIn.Frame();
+            Assert.Equal(State.RageTransition, Stage.StateOf(peer)); // the damage forced a pursuit
+            Assert.Equal(380, peer.CurrentHealth);
+            Assert.Equal(master.PhysicsRoot.position, peer.PhysicsRoot.position);
+        }
+        finally
+        {
+            SemiFunc.Multiplayer = false;
+            PhotonNetwork.IsMasterClient = true;
+        }
+    }
+}
