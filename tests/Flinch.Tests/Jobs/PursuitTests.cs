@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+using System.Linq;
+using Flinch.Core;
+using Flinch.Mod;
+using UnityEngine;
+
+namespace Flinch.Tests.Jobs;
+
+public class PursuitTests
+{
+    [Fact]
+    public void WatchedItStandsFrozenUnwatchedItCreepsRagesAndHitsForRageDamage()
+    {
+        Stage.Level();
+        FlinchActor actor = Stage.Summon();
+        PlayerAvatar player = StandInLevel.Player;
+        Vector3 start = actor.PhysicsRoot.position;
+        StandIn.Run(3);
+        Assert.Equal(State.Observe, Stage.StateOf(actor));
+        Assert.True(Vector3.Distance(start, actor.PhysicsRoot.position) < .01f);
+
+        StandInLevel.FaceAway(start);
+        float turned = Time.time;
+        var states = new List<State>();
+        float ragedAt = -1, ragedDistance = 0;
+        Assert.True(Stage.RunUntil(() =>
+        {
+            State state = Stage.StateOf(actor);
+            if (states.Count == 0 || states[^1] != state) states.Add(state);
+            if (state == State.RageTransition && ragedAt < 0)
+            {
+                ragedAt = Time.time;
+                ragedDistance = Vector3.Distance(actor.PhysicsRoot.position, player.transform.position);
+            }
+            return player.playerHealth.health < 100;
+        }, 12), string.Join(", ", states));
+        Assert.Equal(new[] { State.Stalk, State.RageTransition }, states.SkipWhile(s => s == State.Observe).Take(2));
+        Assert.InRange(ragedAt - turned, 3.8f, 4.3f); // SecondsWithoutAttention
+        Assert.True(ragedDistance < Vector3.Distance(start, player.transform.position) - .5f, "it crept closer");
+        Assert.Equal(100 - 35, player.playerHealth.health); // RageDamage
+        Assert.True(Stage.RunUntil(() => player.transform.position.magnitude > .5f, 1), "the hit shoves the player");
+    }
+
+    [Fact]
+    public void AStareEndsAnOrdinaryRage()
+    {
+        Stage.Level();
+        FlinchActor actor = Stage.Summon();
+        PlayerAvatar player = StandInLevel.Player;
+        StandIn.Run(.5f);
+        StandInLevel.FaceAway(actor.PhysicsRoot.position);
+        Assert.True(Stage.RunUntil(() => Stage.StateOf(actor) == State.RageTransition, 6));
+        StandInLevel.Face(actor.PhysicsRoot.position + Vector3.up);
+        StandIn.Run(2.5f); // the full alarm drains in 2 s
+        Assert.Equal(State.Observe, Stage.StateOf(actor));
+        StandInLevel.FaceAway(actor.PhysicsRoot.position);
+        StandIn.Run(1);
+        // Still enraged it would chase at once; calmed, it creeps again.
+        Assert.Equal(State.Stalk, Stage.StateOf(actor));
+        Assert.Equal(100, player.playerHealth.health);
+    }
+}
