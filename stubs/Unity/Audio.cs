@@ -40,13 +40,6 @@ namespace UnityEngine
             Array.Copy(samples, 0, data, offsetSamples * channels, samples.Length);
             return true;
         }
-
-        public bool GetData(float[] samples, int offsetSamples)
-        {
-            if (samples is null || offsetSamples < 0 || (offsetSamples * channels) + samples.Length > data.Length) return false;
-            Array.Copy(data, offsetSamples * channels, samples, 0, samples.Length);
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour
@@ -67,7 +60,7 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public AnimationCurve customRolloff { get; private set; }
+        AnimationCurve customRolloff;
 
         public bool isPlaying => clip && (loop ? endsAt == float.PositiveInfinity : Time.time < endsAt);
 

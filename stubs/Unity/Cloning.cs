@@ -27,7 +27,7 @@ namespace UnityEngine
             if (source is null)
             {
                 Object copy = (Object)Activator.CreateInstance(original.GetType(), true);
-                CopyFields(original, copy, original.GetType(), typeof(Object), new Dictionary<Object, Object>(), true);
+                CopyFields(original, copy, new Dictionary<Object, Object>(), true);
                 copy.name = original.name + "(Clone)";
                 return copy;
             }
@@ -40,7 +40,7 @@ namespace UnityEngine
                 {
                     Component to = (Component)pair.Value;
                     bool unity = from.GetType().Namespace?.StartsWith("UnityEngine") == true;
-                    CopyFields(from, to, from.GetType(), typeof(Behaviour), map, unity);
+                    CopyFields(from, to, map, unity);
                     if (from is Behaviour b) ((Behaviour)to).enabled = b.enabled;
                 }
             if (parent is not null) root.transform.SetParent(parent, false);
@@ -71,10 +71,10 @@ namespace UnityEngine
             return copy;
         }
 
-        // Fields declared from the runtime type down to (not including) the stop type.
-        static void CopyFields(object from, object to, Type type, Type stop, Dictionary<Object, Object> map, bool all)
+        // Fields declared by the runtime type and its bases below Unity's own object classes.
+        static void CopyFields(Object from, Object to, Dictionary<Object, Object> map, bool all)
         {
-            for (Type t = type; t is not null && t != stop && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
+            for (Type t = from.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
                 foreach (FieldInfo field in t.GetFields(Fields))
                 {
                     if (field.IsInitOnly || field.GetCustomAttribute<NonSerializedAttribute>() is not null) continue;

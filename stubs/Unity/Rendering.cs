@@ -72,8 +72,6 @@ namespace UnityEngine
 
         public void SetColor(string name, Color value) => values[name] = value;
         public void SetFloat(string name, float value) => values[name] = value;
-        public Color GetColor(string name) => values.TryGetValue(name, out object c) ? (Color)c : default;
-        public float GetFloat(string name) => values.TryGetValue(name, out object f) ? (float)f : 0f;
     }
 
     public enum TextureFormat { RGBA32 = 4 }
@@ -196,7 +194,7 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 70f;
         public float nearClipPlane { get; set; } = .01f;
         public float farClipPlane { get; set; } = 300f;
-        public float aspect { get; set; } = 16f / 9f;
+        const float aspect = 16f / 9f;
 
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
