@@ -78,7 +78,6 @@ public class PlayerLocalCamera : MonoBehaviour
 public class PlayerHealth : MonoBehaviour
 {
     public int health = 100;
-    public int maxHealth = 100;
     private PlayerAvatar playerAvatar;
 
     private void Awake()

@@ -10,7 +10,6 @@ public static class PhotonNetwork
 {
     static readonly Player localPlayer = new Player(1, "Host");
 
-    public static bool OfflineMode { get; set; } = true;
     // A test may make this client a non-master one.
     public static bool IsMasterClient { get; set; } = true;
     public static Player LocalPlayer => localPlayer;

@@ -18,7 +18,6 @@ public class PhotonStream
     }
 
     public bool IsWriting { get; }
-    public bool IsReading => !IsWriting;
     public int Count => data.Count;
 
     public void SendNext(object obj) => data.Add(obj);

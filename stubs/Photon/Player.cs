@@ -14,6 +14,5 @@ public class Player
 
     public int ActorNumber { get; }
     public string NickName { get; set; }
-    public bool IsLocal => this == PhotonNetwork.LocalPlayer;
     public bool IsMasterClient => this == PhotonNetwork.MasterClient;
 }
