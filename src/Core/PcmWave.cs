@@ -32,7 +32,7 @@ public sealed class PcmWave
                     r.ReadInt32(); r.ReadUInt16(); bits = r.ReadUInt16();
                     // WAVE_FORMAT_EXTENSIBLE keeps the real format in the first two bytes of its
                     // sub-format GUID.
-                    if (format == 0xFFFE && size >= 26) { r.ReadUInt16(); r.ReadUInt32(); format = r.ReadUInt16(); Skip(r, size - 26); }
+                    if (format == 0xFFFE && size >= 26) { r.ReadUInt16(); r.ReadUInt16(); r.ReadUInt32(); format = r.ReadUInt16(); Skip(r, size - 26); }
                     else { Skip(r, size - 16); }
                 }
                 else if (id == "data")

@@ -6,14 +6,17 @@ namespace Flinch.Tests;
 
 public class PcmWaveTests
 {
-    private static MemoryStream Wave(int format, int channels, int rate, int bits, byte[] data, bool extraChunk = false)
+    private static MemoryStream Wave(int format, int channels, int rate, int bits, byte[] data, bool extraChunk = false, bool extensible = false)
     {
         var stream = new MemoryStream();
         using (var w = new BinaryWriter(stream, Encoding.ASCII, true))
         {
             w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(0); w.Write(Encoding.ASCII.GetBytes("WAVE"));
-            w.Write(Encoding.ASCII.GetBytes("fmt ")); w.Write(16); w.Write((short)format); w.Write((short)channels);
+            w.Write(Encoding.ASCII.GetBytes("fmt ")); w.Write(extensible ? 40 : 16); w.Write((short)(extensible ? 0xFFFE : format)); w.Write((short)channels);
             w.Write(rate); w.Write(rate * channels * bits / 8); w.Write((short)(channels * bits / 8)); w.Write((short)bits);
+            // The extensible header: its size, valid bits, channel mask, then the sub-format GUID
+            // that starts with the real format code.
+            if (extensible) { w.Write((short)22); w.Write((short)bits); w.Write(3); w.Write((short)format); w.Write(new byte[14]); }
             // An odd-sized unknown chunk carries a pad byte.
             if (extraChunk) { w.Write(Encoding.ASCII.GetBytes("LIST")); w.Write(3); w.Write(new byte[4]); }
             w.Write(Encoding.ASCII.GetBytes("data")); w.Write(data.Length); w.Write(data);
@@ -29,6 +32,13 @@ public class PcmWaveTests
         Assert.Equal(2, wave.Channels);
         Assert.Equal(22050, wave.Rate);
         Assert.Equal(new[] { 0.5f, -1f, 32767 / 32768f, 0f }, wave.Samples);
+    }
+
+    [Fact]
+    public void ReadsTheFormatInsideAnExtensibleHeader()
+    {
+        var wave = PcmWave.Read(Wave(1, 2, 22050, 16, new byte[] { 0x00, 0x40, 0x00, 0x80 }, extensible: true));
+        Assert.Equal(new[] { 0.5f, -1f }, wave.Samples);
     }
 
     [Theory]
