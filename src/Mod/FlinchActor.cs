@@ -1654,16 +1654,17 @@ namespace Flinch.Mod
                     transform.SetPositionAndRotation(position, rotation);
                 }
                 // Peers never run the Start placement. The first ready snapshot activates the
-                // physical body here. A monster that is already dead on join stays hidden.
+                // physical body here, unless the master has it despawned. A monster that is already
+                // dead on join stays hidden.
                 if (!ready && remoteReady)
                 {
                     transform.SetPositionAndRotation(position, rotation);
                     physical.transform.SetPositionAndRotation(position, rotation);
-                    physical.gameObject.SetActive(true);
+                    physical.gameObject.SetActive(present);
                     grab.spawned = true;
                     ready = true;
                     previousPhysicalPosition = position;
-                    SetVisual(snapshot.State != State.Dead);
+                    SetVisual(present && snapshot.State != State.Dead);
                     if (snapshot.State == State.Dead)
                         HideDeadBody();
                 }

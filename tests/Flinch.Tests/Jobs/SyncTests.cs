@@ -51,4 +51,39 @@ public class SyncTests
             PhotonNetwork.IsMasterClient = true;
         }
     }
+
+    [Fact]
+    public void APeerWhoseFirstSnapshotSaysDespawnedKeepsTheBodyHidden()
+    {
+        Stage.Level();
+        FlinchActor master = Stage.Summon();
+        StandIn.Run(1);
+        master.ActorRoot.GetComponent<EnemyParent>().Despawn();
+        master.SetPresence(false);
+        var info = new PhotonMessageInfo(PhotonNetwork.MasterClient, PhotonNetwork.ServerTimestamp, master.photonView);
+        PhotonStream actorStream = new(true, null), cycleStream = new(true, null);
+        master.OnPhotonSerializeView(actorStream, info);
+        master.ActorRoot.GetComponent<NativePresenceCycle>().OnPhotonSerializeView(cycleStream, info);
+        try
+        {
+            SemiFunc.Multiplayer = true;
+            PhotonNetwork.IsMasterClient = false;
+            GameObject copy = REPOLib.Modules.NetworkPrefabs.SpawnNetworkPrefab(Plugin.Prefab, Vector3.zero, Quaternion.identity, 0, new object[] { true });
+            StandIn.Frame();
+            FlinchActor peer = copy.GetComponentInChildren<FlinchActor>();
+            info = new PhotonMessageInfo(PhotonNetwork.MasterClient, PhotonNetwork.ServerTimestamp, peer.photonView);
+            // The actor's stream may arrive before the presence cycle's.
+            peer.OnPhotonSerializeView(new PhotonStream(false, actorStream.ToArray()), info);
+            copy.GetComponent<NativePresenceCycle>().OnPhotonSerializeView(new PhotonStream(false, cycleStream.ToArray()), info);
+            StandIn.Run(1);
+            Assert.True(peer.Ready);
+            Assert.False(peer.GetComponent<FlinchMotion>().Visual.gameObject.activeSelf);
+            Assert.False(peer.PhysicsRoot.gameObject.activeSelf);
+        }
+        finally
+        {
+            SemiFunc.Multiplayer = false;
+            PhotonNetwork.IsMasterClient = true;
+        }
+    }
 }
