@@ -2848,7 +2848,11 @@ namespace Flinch.Mod
                     return;
                 }
                 physicalBody.isKinematic = false;
+                // The new brain carries the state sequence on, so the strike latches keyed by it
+                // never take a new attack for one of the last life.
+                int sequence = brain.Sequence + 1;
                 brain = new FlinchBrain(Plugin.BrainSettings());
+                brain.Restore(new BrainSnapshot { Sequence = sequence });
                 snapshot = brain.Capture();
                 knowledge.Forget();
                 sounds.Clear();
