@@ -941,7 +941,7 @@ namespace Flinch.Mod
                         Vector3.ProjectOnPlane(physicalBody.linearVelocity, Vector3.up).magnitude);
                     PlanGroundMotion(body, movementIntent);
                     physical.positionSpeedChase = physical.positionSpeedIdle = movementIntent.magnitude;
-                    obstacles.Tick(movementIntent, motion.DistanceMoved, Time.fixedDeltaTime, true);
+                    obstacles.Tick(movementIntent, Vector3.ProjectOnPlane(physicalBody.linearVelocity, Vector3.up).magnitude * Time.fixedDeltaTime, Time.fixedDeltaTime, true);
                 }
                 else
                 {
@@ -1123,7 +1123,7 @@ namespace Flinch.Mod
                     PlanGroundMotion(body, direction);
                 }
                 movementIntent = direction;
-                obstacles.Tick(movementIntent, motion.DistanceMoved, Time.fixedDeltaTime, true);
+                obstacles.Tick(movementIntent, Vector3.ProjectOnPlane(physicalBody.linearVelocity, Vector3.up).magnitude * Time.fixedDeltaTime, Time.fixedDeltaTime, true);
                 if (Time.time > navLogAt)
                 {
                     navLogAt = Time.time + 3;
