@@ -45,7 +45,7 @@ public static class DebugItems
         // colliders.
         if (!WorldQueries.ClearTube(WorldQueries.Eye(local), pos, 0.15f, null) ||
             Physics.OverlapSphere(pos, 0.25f, WorldQueries.Mask, QueryTriggerInteraction.Ignore)
-                  .Any(c => !WorldQueries.Self(c))) { Plugin.Notice("Перед игроком нет места для пистолета"); return; }
+                  .Any(c => !WorldQueries.PlayerOwner(c))) { Plugin.Notice("Перед игроком нет места для пистолета"); return; }
         try
         {
             // As a room object, every client builds it from the same resource path.

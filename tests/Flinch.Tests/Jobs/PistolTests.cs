@@ -23,7 +23,15 @@ public class PistolTests
         Assert.Equal("Тестовый пистолет уже призван — подними его", SemiFunc.Notices.Last());
 
         Object.Destroy(gun.gameObject);
-        StandInLevel.AddWall(new Vector3(0, 1, .8f), new Vector3(2, 2, .1f));
+        GameObject wall = StandInLevel.AddWall(new Vector3(0, 1, .8f), new Vector3(2, 2, .1f));
+        StandIn.Run(3);
+        Stage.Press(KeyCode.T);
+        Assert.Equal("Перед игроком нет места для пистолета", SemiFunc.Notices.Last());
+        // Nor is there room inside Flinch.
+        Object.Destroy(wall);
+        Vector3 body = Stage.Summon().PhysicsRoot.position;
+        StandInLevel.Player.transform.position = body - new Vector3(0, 0, 1.1f);
+        StandInLevel.Face(body + Vector3.up * .6f);
         StandIn.Run(3);
         Stage.Press(KeyCode.T);
         Assert.Equal("Перед игроком нет места для пистолета", SemiFunc.Notices.Last());
