@@ -194,8 +194,8 @@ public sealed class AuthoredAttackPose(FlinchMotion motion)
         var charge = strike * (1f - recover);
 
         // ======= Body pose =======
-        // Wind-up loads the striking side; strike twists toward it; recover
-        // returns to neutral.
+        // Wind-up loads the striking side; strike twists the striking shoulder
+        // through toward the target; recover returns to neutral.
         var pelvis = motion.Map["pelvis"];
         var chest = motion.Map["chest"];
         var spine1 = motion.Map["spine_01"];
@@ -206,11 +206,11 @@ public sealed class AuthoredAttackPose(FlinchMotion motion)
             (raised ? 0.08f : -0.07f) * charge,
             0.12f * charge));
         pelvis.rotation = Quaternion.AngleAxis(
-            side2 * ((raised ? -12f : -18f) * windup +
+            -side2 * ((raised ? -12f : -18f) * windup +
                 (throughOpening ? 16f : raised ? 25f : 38f) * strike) * (1f - recover),
             root.up) * pelvis.rotation;
         chest.rotation = Quaternion.AngleAxis(
-            side2 * ((raised ? -22f : -32f) * windup +
+            -side2 * ((raised ? -22f : -32f) * windup +
                 (throughOpening ? 29f : raised ? 48f : 70f) * strike) * (1f - recover),
             root.up) * chest.rotation;
         spine1.rotation = Quaternion.AngleAxis(

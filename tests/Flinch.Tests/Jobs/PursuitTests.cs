@@ -38,6 +38,7 @@ public class PursuitTests
         Assert.InRange(ragedAt - turned, 3.8f, 4.3f); // SecondsWithoutAttention
         Assert.True(ragedDistance < Vector3.Distance(start, player.transform.position) - .5f, "it crept closer");
         Assert.Equal(100 - 35, player.playerHealth.health); // RageDamage
+        Assert.Single(states, s => s == State.Attack); // from its first swing
         Assert.True(Stage.RunUntil(() => player.transform.position.magnitude > .5f, 1), "the hit shoves the player");
     }
 
