@@ -1674,11 +1674,13 @@ namespace Flinch.Mod
         public override void OnMasterClientSwitched(Player player)
         {
             base.OnMasterClientSwitched(player);
-            // The new master rebuilds its brain from the last received snapshot and takes native
-            // ownership flags. Its visible target is dropped so perception picks one again.
+            // The new master rebuilds its brain from the last received snapshot, releases the model
+            // it pinned as a peer and takes native ownership flags. Its visible target is dropped
+            // so perception picks one again.
             if (player == PhotonNetwork.LocalPlayer && ready)
             {
                 brain.Restore(snapshot);
+                ResetPeerVisual();
                 lastMoveState = snapshot.State;
                 soundRouteKnown = false;
                 Fields.Set(grab, nameof(PhysGrabObject.isMaster), true);

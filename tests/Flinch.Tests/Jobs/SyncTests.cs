@@ -52,6 +52,27 @@ public class SyncTests
         }
     }
 
+    /// This client's copy of the network prefab, fed the master's streams as a peer's would be, the
+    /// actor's first or the presence cycle's first.
+    static FlinchActor Peer(FlinchActor master, bool actorFirst, out GameObject copy)
+    {
+        var info = new PhotonMessageInfo(PhotonNetwork.MasterClient, PhotonNetwork.ServerTimestamp, master.photonView);
+        PhotonStream actorStream = new(true, null), cycleStream = new(true, null);
+        master.OnPhotonSerializeView(actorStream, info);
+        master.ActorRoot.GetComponent<NativePresenceCycle>().OnPhotonSerializeView(cycleStream, info);
+        SemiFunc.Multiplayer = true;
+        PhotonNetwork.IsMasterClient = false;
+        copy = REPOLib.Modules.NetworkPrefabs.SpawnNetworkPrefab(Plugin.Prefab, Vector3.zero, Quaternion.identity, 0, new object[] { true });
+        StandIn.Frame();
+        FlinchActor peer = copy.GetComponentInChildren<FlinchActor>();
+        NativePresenceCycle cycle = copy.GetComponent<NativePresenceCycle>();
+        info = new PhotonMessageInfo(PhotonNetwork.MasterClient, PhotonNetwork.ServerTimestamp, peer.photonView);
+        if (actorFirst) peer.OnPhotonSerializeView(new PhotonStream(false, actorStream.ToArray()), info);
+        cycle.OnPhotonSerializeView(new PhotonStream(false, cycleStream.ToArray()), info);
+        if (!actorFirst) peer.OnPhotonSerializeView(new PhotonStream(false, actorStream.ToArray()), info);
+        return peer;
+    }
+
     [Fact]
     public void APeerWhoseFirstSnapshotSaysDespawnedKeepsTheBodyHidden()
     {
@@ -60,25 +81,41 @@ public class SyncTests
         StandIn.Run(1);
         master.ActorRoot.GetComponent<EnemyParent>().Despawn();
         master.SetPresence(false);
-        var info = new PhotonMessageInfo(PhotonNetwork.MasterClient, PhotonNetwork.ServerTimestamp, master.photonView);
-        PhotonStream actorStream = new(true, null), cycleStream = new(true, null);
-        master.OnPhotonSerializeView(actorStream, info);
-        master.ActorRoot.GetComponent<NativePresenceCycle>().OnPhotonSerializeView(cycleStream, info);
         try
         {
-            SemiFunc.Multiplayer = true;
-            PhotonNetwork.IsMasterClient = false;
-            GameObject copy = REPOLib.Modules.NetworkPrefabs.SpawnNetworkPrefab(Plugin.Prefab, Vector3.zero, Quaternion.identity, 0, new object[] { true });
-            StandIn.Frame();
-            FlinchActor peer = copy.GetComponentInChildren<FlinchActor>();
-            info = new PhotonMessageInfo(PhotonNetwork.MasterClient, PhotonNetwork.ServerTimestamp, peer.photonView);
-            // The actor's stream may arrive before the presence cycle's.
-            peer.OnPhotonSerializeView(new PhotonStream(false, actorStream.ToArray()), info);
-            copy.GetComponent<NativePresenceCycle>().OnPhotonSerializeView(new PhotonStream(false, cycleStream.ToArray()), info);
+            FlinchActor peer = Peer(master, true, out _);
             StandIn.Run(1);
             Assert.True(peer.Ready);
             Assert.False(peer.GetComponent<FlinchMotion>().Visual.gameObject.activeSelf);
             Assert.False(peer.PhysicsRoot.gameObject.activeSelf);
+        }
+        finally
+        {
+            SemiFunc.Multiplayer = false;
+            PhotonNetwork.IsMasterClient = true;
+        }
+    }
+
+    [Fact]
+    public void ANewMasterReleasesTheModelItPinnedWhileWatched()
+    {
+        Stage.Level();
+        FlinchActor master = Stage.Summon();
+        StandIn.Run(1);
+        try
+        {
+            FlinchActor peer = Peer(master, false, out GameObject copy);
+            master.ActorRoot.gameObject.SetActive(false);
+            Transform visual = peer.GetComponent<FlinchMotion>().Visual;
+            StandIn.Run(.2f);
+            peer.PhysicsRoot.position += new Vector3(0, 0, .5f); // a network correction, hidden while it is watched
+            StandIn.Run(.2f);
+            PhotonNetwork.IsMasterClient = true;
+            copy.GetComponent<NativePresenceCycle>().OnMasterClientSwitched(PhotonNetwork.LocalPlayer);
+            peer.OnMasterClientSwitched(PhotonNetwork.LocalPlayer);
+            StandInLevel.FaceAway(peer.PhysicsRoot.position);
+            StandIn.Run(1);
+            Assert.True(visual.localPosition.magnitude < .01f, visual.localPosition.ToString());
         }
         finally
         {
