@@ -1974,6 +1974,8 @@ namespace Flinch.Mod
             noisePoint = point;
             soundRouteKnown = false;
             pathAt = patrolAt = 0f;
+            // The walk to the noise starts now, so time stood still before it counts as no stall.
+            Fields.Set(physical, nameof(EnemyRigidbody.notMovingTimer), 0f);
         }
 
         private static readonly float[] SoundProbeRadii = { .65f, 1.15f, 1.65f };

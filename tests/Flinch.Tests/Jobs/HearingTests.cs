@@ -29,4 +29,25 @@ public class HearingTests
         StandIn.Run(4);
         Assert.True(Distance() < before - 3f, $"{Distance()} from {before}");
     }
+
+    [Fact]
+    public void ANoiseHeardAfterStandingStillIsFollowed()
+    {
+        Stage.Level();
+        StandIn.Run(1.1f);
+        Stage.Press(KeyCode.U);
+        FlinchActor actor = FlinchActor.Live;
+        Vector3 start = actor.PhysicsRoot.position;
+        // Unseen, it stands through its spawn pose and its first roam wait.
+        StandInLevel.Player.transform.position = new Vector3(start.x > 0 ? -22 : 22, 0, start.z > 0 ? -22 : 22);
+        StandInLevel.FaceAway(start);
+        EnemyRigidbody body = actor.ActorRoot.GetComponentInChildren<EnemyRigidbody>(true);
+        Assert.True(Stage.RunUntil(() => body.notMovingTimer > 2.2f, 30));
+        Vector3 here = actor.PhysicsRoot.position;
+        Vector3 spot = here + Vector3.ProjectOnPlane(-here, Vector3.up).normalized * 6f;
+        spot.y = 0;
+        EnemyDirector.instance.SetInvestigate(spot, 12f);
+        StandIn.Run(4);
+        Assert.True(Vector3.Distance(actor.PhysicsRoot.position, spot) < 3f, actor.PhysicsRoot.position.ToString());
+    }
 }
