@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Flinch.Core;
 using Flinch.Mod;
 using UnityEngine;
@@ -59,5 +60,39 @@ public class PursuitTests
         // Still enraged it would chase at once; calmed, it creeps again.
         Assert.Equal(State.Stalk, Stage.StateOf(actor));
         Assert.Equal(100, player.playerHealth.health);
+    }
+
+    [Fact]
+    public void AnIdleEnemyInACorridorHoldsItOnlyWhileItsWayLeadsPast()
+    {
+        Stage.Level();
+        StandIn.Run(1.1f);
+        Stage.Press(KeyCode.U);
+        FlinchActor actor = FlinchActor.Live;
+        Vector3 start = actor.PhysicsRoot.position;
+        StandInLevel.Player.transform.position = new Vector3(-27, 0, -27);
+        StandInLevel.FaceAway(start);
+        StandIn.Run(2.5f);
+        var roaming = (NativeRoaming)typeof(FlinchActor).GetField("roaming", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(actor);
+        // Its roam point lies down a 2 m corridor where another enemy stands.
+        roaming.Restore(start + new Vector3(8, 0, 0), 1, 0, 3);
+        StandInLevel.AddWall(start + new Vector3(4, 1.2f, 1.05f), new Vector3(10, 2.4f, .1f));
+        StandInLevel.AddWall(start + new Vector3(4, 1.2f, -1.05f), new Vector3(10, 2.4f, .1f));
+        var other = new GameObject("Idle enemy");
+        other.SetActive(false);
+        other.layer = LayerMask.NameToLayer("Enemy");
+        other.transform.position = start + new Vector3(3.5f, 0, 0);
+        var shape = other.AddComponent<CapsuleCollider>();
+        shape.center = new Vector3(0, .9f, 0); shape.radius = .4f; shape.height = 1.8f;
+        other.AddComponent<Rigidbody>().isKinematic = true;
+        other.AddComponent<EnemyRigidbody>();
+        other.SetActive(true);
+        // It stops short of the enemy and gives the point up; the next one lies back the way it came.
+        Assert.True(Stage.RunUntil(() => roaming.Waiting, 12));
+        StandIn.Run(.3f);
+        Vector3 held = actor.PhysicsRoot.position;
+        roaming.Restore(start - new Vector3(8, 0, 0), 1, 0, 3);
+        StandIn.Run(4);
+        Assert.True(actor.PhysicsRoot.position.x < held.x - 2, $"held at {held}, now {actor.PhysicsRoot.position}");
     }
 }
