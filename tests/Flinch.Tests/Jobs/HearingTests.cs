@@ -34,13 +34,8 @@ public class HearingTests
     public void ANoiseHeardAfterStandingStillIsFollowed()
     {
         Stage.Level();
-        StandIn.Run(1.1f);
-        Stage.Press(KeyCode.U);
-        FlinchActor actor = FlinchActor.Live;
-        Vector3 start = actor.PhysicsRoot.position;
         // Unseen, it stands through its spawn pose and its first roam wait.
-        StandInLevel.Player.transform.position = new Vector3(start.x > 0 ? -22 : 22, 0, start.z > 0 ? -22 : 22);
-        StandInLevel.FaceAway(start);
+        FlinchActor actor = Stage.SummonUnseen();
         EnemyRigidbody body = actor.ActorRoot.GetComponentInChildren<EnemyRigidbody>(true);
         Assert.True(Stage.RunUntil(() => body.notMovingTimer > 2.2f, 30));
         Vector3 here = actor.PhysicsRoot.position;

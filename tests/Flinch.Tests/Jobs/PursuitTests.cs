@@ -66,12 +66,8 @@ public class PursuitTests
     public void AnIdleEnemyInACorridorHoldsItOnlyWhileItsWayLeadsPast()
     {
         Stage.Level();
-        StandIn.Run(1.1f);
-        Stage.Press(KeyCode.U);
-        FlinchActor actor = FlinchActor.Live;
+        FlinchActor actor = Stage.SummonUnseen();
         Vector3 start = actor.PhysicsRoot.position;
-        StandInLevel.Player.transform.position = new Vector3(-27, 0, -27);
-        StandInLevel.FaceAway(start);
         StandIn.Run(2.5f);
         var roaming = (NativeRoaming)typeof(FlinchActor).GetField("roaming", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(actor);
         // Its roam point lies down a 2 m corridor where another enemy stands.

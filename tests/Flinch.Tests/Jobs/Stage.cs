@@ -53,6 +53,19 @@ static class Stage
         return FlinchActor.Live;
     }
 
+    /// The test summon (U), the player then walking off to a far corner at once and looking away, so
+    /// that Flinch never meets them.
+    public static FlinchActor SummonUnseen()
+    {
+        StandIn.Run(1.1f);
+        Press(KeyCode.U);
+        FlinchActor actor = FlinchActor.Live;
+        Vector3 start = actor.PhysicsRoot.position;
+        StandInLevel.Player.transform.position = new Vector3(start.x > 0 ? -22 : 22, 0, start.z > 0 ? -22 : 22);
+        StandInLevel.FaceAway(start);
+        return actor;
+    }
+
     public static State StateOf(FlinchActor actor) => actor.GetComponent<FlinchMotion>().State;
 
     /// Runs until the condition holds or the time is up; answers whether it held.
