@@ -748,8 +748,8 @@ namespace Flinch.Mod
                 // e.g. 30% per frame at 60 fps. Moves go through wall checks, and rotation only
                 // follows when the target pose is clear.
                 Vector3 offset = Vector3.Lerp(transform.position, networkPosition, Mathf.Min(1f, Time.deltaTime * 18f)) - transform.position;
-                transform.position = WallSafety.Move(transform.position, transform.rotation, offset, 0f);
-                if (WallSafety.ClearPose(transform.position, networkRotation, 0f))
+                transform.position = WallSafety.Move(transform.position, transform.rotation, offset, duck.Weight);
+                if (WallSafety.ClearPose(transform.position, networkRotation, duck.Weight))
                     transform.rotation = Quaternion.Slerp(transform.rotation, networkRotation, Mathf.Min(1f, Time.deltaTime * 18f));
             }
 

@@ -123,4 +123,39 @@ public class SyncTests
             PhotonNetwork.IsMasterClient = true;
         }
     }
+
+    [Fact]
+    public void APeersRootFollowsTheMasterDuckingUnderALowLintel()
+    {
+        Stage.Level();
+        FlinchActor master = Stage.Summon();
+        StandIn.Run(1);
+        try
+        {
+            FlinchActor peer = Peer(master, false, out _);
+            master.ActorRoot.gameObject.SetActive(false);
+            var info = new PhotonMessageInfo(PhotonNetwork.MasterClient, PhotonNetwork.ServerTimestamp, peer.photonView);
+            PhotonStream written = new(true, null);
+            master.OnPhotonSerializeView(written, info);
+            // A doorway with its lintel at 2.1 m, which the master passed ducking.
+            Vector3 from = master.transform.position, ahead = from + new Vector3(0, 0, -3f);
+            StandInLevel.AddWall(from + new Vector3(-5.8f, 1.5f, -1.5f), new Vector3(10f, 3f, .2f));
+            StandInLevel.AddWall(from + new Vector3(5.8f, 1.5f, -1.5f), new Vector3(10f, 3f, .2f));
+            StandInLevel.AddWall(from + new Vector3(0, 2.55f, -1.5f), new Vector3(1.6f, .9f, .2f));
+            object[] moved = written.ToArray();
+            moved[1] = ahead; // its root's position
+            moved[32] = .45f; // its duck weight
+            for (int i = 0; i < 120; i++)
+            {
+                peer.OnPhotonSerializeView(new PhotonStream(false, moved), info);
+                StandIn.Frame();
+            }
+            Assert.True(Vector3.Distance(peer.transform.position, ahead) < .3f, peer.transform.position.ToString());
+        }
+        finally
+        {
+            SemiFunc.Multiplayer = false;
+            PhotonNetwork.IsMasterClient = true;
+        }
+    }
 }
