@@ -734,7 +734,7 @@ namespace Flinch.Mod
                 // On the first frame of an attack the point found by the moving-strike check is
                 // used. It keeps being re-aimed until 32% of the authored attack, then stays
                 // fixed.
-                if (startedCurrentAttack && snapshot.State == State.Attack && snapshot.StateTime <= Time.deltaTime)
+                if (startedCurrentAttack && snapshot.State == State.Attack && snapshot.StateTime < Time.deltaTime)
                     attackPoint = moving;
                 else if (snapshot.State == State.Attack && AuthoredPhase(State.Attack, snapshot.StateTime) < .32f
                     && CanStartMovingStrike(visibleTarget, snapshot.AttackVariant, out Vector3 current))

@@ -24,10 +24,20 @@ public class PursuitTests
         float turned = Time.time;
         var states = new List<State>();
         float ragedAt = -1, ragedDistance = 0;
+        FlinchMotion motion = actor.GetComponent<FlinchMotion>();
+        var aimedAtTheOtherArm = new List<float>();
         Assert.True(Stage.RunUntil(() =>
         {
             State state = Stage.StateOf(actor);
             if (states.Count == 0 || states[^1] != state) states.Add(state);
+            if (state == State.Attack && motion.StateTime < .32f)
+            {
+                // While it winds up, it aims at the striking arm's side of the player.
+                var aim = (Vector3)typeof(FlinchActor).GetField("attackPoint", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(actor);
+                Transform shoulder = motion.Map[motion.AttackVariant == 0 ? "upper_arm.R" : "upper_arm.L"];
+                if (actor.PhysicsRoot.InverseTransformPoint(aim).x * actor.PhysicsRoot.InverseTransformPoint(shoulder.position).x < 0)
+                    aimedAtTheOtherArm.Add(motion.StateTime);
+            }
             if (state == State.RageTransition && ragedAt < 0)
             {
                 ragedAt = Time.time;
@@ -40,6 +50,7 @@ public class PursuitTests
         Assert.True(ragedDistance < Vector3.Distance(start, player.transform.position) - .5f, "it crept closer");
         Assert.Equal(100 - 35, player.playerHealth.health); // RageDamage
         Assert.Single(states, s => s == State.Attack); // from its first swing
+        Assert.Empty(aimedAtTheOtherArm);
         Assert.True(Stage.RunUntil(() => player.transform.position.magnitude > .5f, 1), "the hit shoves the player");
     }
 
