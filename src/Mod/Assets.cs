@@ -73,7 +73,7 @@ public static class RuntimeAssets
             var positions = new Vector3[count]; var normals = new Vector3[count]; var uv = new Vector2[count]; var weights = new BoneWeight[count];
             for (int v = 0; v < count; v++)
             {
-                positions[v] = V(data.Vertices, v * 8); normals[v] = V(data.Vertices, v * 8 + 3); uv[v] = new Vector2(data.Vertices[v * 8 + 6], data.Vertices[v * 8 + 7]);
+                positions[v] = ReadVector3(data.Vertices, v * 8); normals[v] = ReadVector3(data.Vertices, v * 8 + 3); uv[v] = new Vector2(data.Vertices[v * 8 + 6], data.Vertices[v * 8 + 7]);
                 weights[v] = new BoneWeight { boneIndex0 = data.Bones[v * 4], boneIndex1 = data.Bones[v * 4 + 1], boneIndex2 = data.Bones[v * 4 + 2], boneIndex3 = data.Bones[v * 4 + 3],
                     weight0 = data.Weights[v * 4], weight1 = data.Weights[v * 4 + 1], weight2 = data.Weights[v * 4 + 2], weight3 = data.Weights[v * 4 + 3] };
             }
@@ -94,13 +94,13 @@ public static class RuntimeAssets
         }
         return transforms;
     }
-    public static Vector3 V(float[] a, int i) => new(a[i], a[i + 1], a[i + 2]);
-    public static Quaternion Q(float[] a, int i) => new(a[i], a[i + 1], a[i + 2], a[i + 3]);
+    public static Vector3 ReadVector3(float[] a, int i) => new(a[i], a[i + 1], a[i + 2]);
+    public static Quaternion ReadQuaternion(float[] a, int i) => new(a[i], a[i + 1], a[i + 2], a[i + 3]);
     /// <summary>
     /// A transform record is 10 floats: position 3, rotation xyzw 4, scale 3. Clip samples use the
     /// same stride.
     /// </summary>
-    public static void Set(Transform t, float[] a, int offset) { t.localPosition = V(a, offset); t.localRotation = Q(a, offset + 3); t.localScale = V(a, offset + 7); }
+    public static void Set(Transform t, float[] a, int offset) { t.localPosition = ReadVector3(a, offset); t.localRotation = ReadQuaternion(a, offset + 3); t.localScale = ReadVector3(a, offset + 7); }
 }
 
 /// <summary>
@@ -218,8 +218,8 @@ public sealed class FlinchMotion : MonoBehaviour
         {
             // Samples are stored frame-major, with 10 floats per bone per frame.
             int o0 = (index * Bones.Length + b) * 10, o1 = o0 + Bones.Length * 10;
-            var position = Vector3.Lerp(RuntimeAssets.V(clip.Samples, o0), RuntimeAssets.V(clip.Samples, o1), blend);
-            var rotation = Quaternion.Slerp(RuntimeAssets.Q(clip.Samples, o0 + 3), RuntimeAssets.Q(clip.Samples, o1 + 3), blend);
+            var position = Vector3.Lerp(RuntimeAssets.ReadVector3(clip.Samples, o0), RuntimeAssets.ReadVector3(clip.Samples, o1), blend);
+            var rotation = Quaternion.Slerp(RuntimeAssets.ReadQuaternion(clip.Samples, o0 + 3), RuntimeAssets.ReadQuaternion(clip.Samples, o1 + 3), blend);
             Bones[b].localPosition = Vector3.Lerp(fromPosition[b], position, enter);
             Bones[b].localRotation = Quaternion.Slerp(fromRotation[b], rotation, enter);
             basePosition[b] = Bones[b].localPosition;
@@ -247,7 +247,7 @@ public sealed class FlinchMotion : MonoBehaviour
         var clip = RuntimeAssets.Clips[current]; bool moving = clip.Travel > 0 && filteredSpeed > .035f;
         // A foot is planted for the first 46% of its cycle when sprinting and 62% otherwise. The
         // right foot runs half a cycle behind the left.
-        float planeRadius = current == "Sprint" ? .46f : .62f;
+        float plantFraction = current == "Sprint" ? .46f : .62f;
         for (int side = 0; side < 2; side++)
         {
             string s = side == 0 ? "L" : "R"; var foot = Map["foot." + s]; float phase = (GaitPhase + side * .5f) % 1;
@@ -257,7 +257,7 @@ public sealed class FlinchMotion : MonoBehaviour
                 plantWeights[side] = 0;
                 continue;
             }
-            bool wantsPlant = !moving || phase < planeRadius;
+            bool wantsPlant = !moving || phase < plantFraction;
             // Releases when the gait wants a swing or the animated foot has drifted more than 0.4
             // m from its anchor.
             if (planted[side] && (!wantsPlant || Vector3.Distance(anchors[side], foot.position) > .4f)) releasing[side] = true;
@@ -303,7 +303,7 @@ public sealed class FlinchMotion : MonoBehaviour
                 bone.localRotation = Quaternion.RotateTowards(PreviousRotation(bone), bone.localRotation, 360 * dt);
             }
             ConstrainCoverFloor();
-            if (LowCoverWeight > .005f || lowLegSafety != null)
+            if (LowCover || lowLegSafety != null)
             {
                 lowLegSafety ??= new CoverLegClearance(this);
                 lowLegSafety.Apply(dt);
@@ -350,11 +350,10 @@ public sealed class FlinchMotion : MonoBehaviour
 
         foreach (string side in new[] { "L", "R" })
         {
-            string s = side == "L" ? "L" : "R";
-            var upper = Map["upper_arm." + s]; var forearm = Map["forearm." + s]; var hand = Map["hand." + s];
-            float fleshReach = hand.position.y;
+            var upper = Map["upper_arm." + side]; var forearm = Map["forearm." + side]; var hand = Map["hand." + side];
+            float lowestHandY = hand.position.y;
             // Fingertips are included so the lowest point of the hand is tested.
-            for (int i = 1; i <= 3; i++) fleshReach = Mathf.Min(fleshReach, Map["finger_" + i + ".03." + s].position.y);
+            for (int i = 1; i <= 3; i++) lowestHandY = Mathf.Min(lowestHandY, Map["finger_" + i + ".03." + side].position.y);
             RaycastHit walking = default;
             bool hasWalking = false;
             foreach (var candidate in Physics.RaycastAll(hand.position + Vector3.up * .8f, Vector3.down, 2, WorldQueries.Mask, QueryTriggerInteraction.Ignore))
@@ -363,10 +362,10 @@ public sealed class FlinchMotion : MonoBehaviour
                     (!hasWalking || candidate.point.y > walking.point.y)) { walking = candidate; hasWalking = true; }
             // For example, floor 0 with the lowest point at 0.01 is under the 0.04 margin, so the
             // hand is raised 0.065 m to put that point at 0.075.
-            if (!hasWalking || fleshReach >= walking.point.y + .04f) continue;
-            var target = hand.position + Vector3.up * (walking.point.y + .075f - fleshReach);
+            if (!hasWalking || lowestHandY >= walking.point.y + .04f) continue;
+            var target = hand.position + Vector3.up * (walking.point.y + .075f - lowestHandY);
             WallSafety.Solve(upper, forearm, hand, target,
-                upper.position + model.right * (s == "L" ? -.6f : .6f) + model.forward * .1f);
+                upper.position + model.right * (side == "L" ? -.6f : .6f) + model.forward * .1f);
         }
     }
 }

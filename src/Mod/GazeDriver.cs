@@ -25,7 +25,7 @@ public sealed class GazeDriver
         this.motion = motion;
         frame = body;
         for (var i = 0; i < 2; i++)
-            rest[i] = RuntimeAssets.Q(RuntimeAssets.Model.Bones.Single(
+            rest[i] = RuntimeAssets.ReadQuaternion(RuntimeAssets.Model.Bones.Single(
                 b => b.Name == "eye." + (i == 0 ? "L" : "R")).Rest, 3);
     }
 
@@ -87,11 +87,11 @@ public sealed class GazeDriver
                 var fromEye = (target - bone.position).normalized;
                 var frameRotation = Quaternion.LookRotation(forward, frame.up);
                 var local = Quaternion.Inverse(frameRotation) * fromEye;
-                var upward = Mathf.Clamp(Mathf.Atan2(local.x, local.z) *
+                var eyeYaw = Mathf.Clamp(Mathf.Atan2(local.x, local.z) *
                     Mathf.Rad2Deg, -24f, 24f);
                 var eyeUp = Mathf.Clamp(Mathf.Atan2(local.y, new Vector2(local.x, local.z).magnitude) *
                     Mathf.Rad2Deg, -24f, 24f);
-                var aimed = frameRotation * Quaternion.Euler(-eyeUp, upward, 0) * Vector3.forward;
+                var aimed = frameRotation * Quaternion.Euler(-eyeUp, eyeYaw, 0) * Vector3.forward;
                 desired = Quaternion.FromToRotation(forward, aimed) * observed;
             }
 
