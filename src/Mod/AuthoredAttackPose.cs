@@ -112,8 +112,8 @@ public sealed class AuthoredAttackPose(FlinchMotion motion)
                 foreach (var side in new[] { "L", "R" })
                 foreach (var limb in new[] { "upper_arm.", "forearm.", "hand." })
                 {
-                    var limbX = motion.Map[limb + side];
-                    limbX.localRotation = Quaternion.RotateTowards(motion.PreviousRotation(limbX), limbX.localRotation, 360f * dt);
+                    var bone = motion.Map[limb + side];
+                    bone.localRotation = Quaternion.RotateTowards(motion.PreviousRotation(bone), bone.localRotation, 360f * dt);
                 }
                 exitBlend = Mathf.Max(0f, exitBlend - dt);
             }
@@ -124,9 +124,9 @@ public sealed class AuthoredAttackPose(FlinchMotion motion)
 
         var root = motion.Visual.parent;
         // Alternate sides by variant.
-        var side2 = variant == 0 ? 1 : -1;
+        var sideSign = variant == 0 ? 1 : -1;
         var strikeHand = variant == 0 ? "R" : "L";
-        var leadhand = variant == 0 ? "L" : "R";
+        var leadSide = variant == 0 ? "L" : "R";
 
         // This runs once per new attack sequence. Everything here stays latched until the sequence
         // changes.
@@ -134,7 +134,7 @@ public sealed class AuthoredAttackPose(FlinchMotion motion)
         {
             sequence = nextSequence;
             lockedTarget = lastTarget = target;
-            leadFoot = motion.PreviousPosition(motion.Map["foot." + leadhand]);
+            leadFoot = motion.PreviousPosition(motion.Map["foot." + leadSide]);
             tracking = false;
             raised = false;
             // Starts at rig height so the Max below keeps the highest surface. If nothing is
@@ -202,15 +202,15 @@ public sealed class AuthoredAttackPose(FlinchMotion motion)
         // Offset in root space: sideways away from the strike side, up when raised and down
         // otherwise, and forward.
         pelvis.position += root.TransformDirection(new Vector3(
-            -side2 * 0.06f * charge,
+            -sideSign * 0.06f * charge,
             (raised ? 0.08f : -0.07f) * charge,
             0.12f * charge));
         pelvis.rotation = Quaternion.AngleAxis(
-            -side2 * ((raised ? -12f : -18f) * windup +
+            -sideSign * ((raised ? -12f : -18f) * windup +
                 (throughOpening ? 16f : raised ? 25f : 38f) * strike) * (1f - recover),
             root.up) * pelvis.rotation;
         chest.rotation = Quaternion.AngleAxis(
-            -side2 * ((raised ? -22f : -32f) * windup +
+            -sideSign * ((raised ? -22f : -32f) * windup +
                 (throughOpening ? 29f : raised ? 48f : 70f) * strike) * (1f - recover),
             root.up) * chest.rotation;
         spine1.rotation = Quaternion.AngleAxis(
@@ -232,7 +232,7 @@ public sealed class AuthoredAttackPose(FlinchMotion motion)
             pelvis.position += Vector3.up * (lift * Ease(0.12f, 0.38f, phase) * (1f - recover));
         }
         // Wind-up hand position in root space. In raised mode, its height depends on the variant.
-        var targetPos = root.TransformPoint(new Vector3(side2 * (throughOpening ? 0.48f : raised ? 0.67f : 0.95f),
+        var targetPos = root.TransformPoint(new Vector3(sideSign * (throughOpening ? 0.48f : raised ? 0.67f : 0.95f),
             raised ? variant == 0 ? 1.65f : 1.25f : 1.7f,
             raised ? -0.18f : -0.28f));
         if (raised)
@@ -247,15 +247,15 @@ public sealed class AuthoredAttackPose(FlinchMotion motion)
         // The aim point never drops below 0.1 m over the sill.
         if (throughOpening) aimPoint.y = Mathf.Max(aimPoint.y, sillHeight + 0.1f);
         var aimDir = aimPoint - upper.position;
-        var aimGoal = upper.position + root.right * (side2 * (throughOpening ? 0.18f : 0.65f)) +
+        var aimGoal = upper.position + root.right * (sideSign * (throughOpening ? 0.18f : 0.65f)) +
             root.up * (throughOpening ? 0.75f : raised ? 0.9f : 0.18f) -
             root.forward * (raised ? 0.2f : 0f);
         {
             // The strike ends short of the aim point, pulled back along the aim direction.
-            var mix = aimPoint - aimDir.normalized * (throughOpening ? 0.30f : raised ? 0.14f : 0.30f);
+            var strikeEnd = aimPoint - aimDir.normalized * (throughOpening ? 0.30f : raised ? 0.14f : 0.30f);
             var towards = Vector3.Lerp(hand.position, targetPos, windup);
-            towards = Vector3.Lerp(towards, mix, strike);
-            towards += root.right * (-side2 * (throughOpening ? 0.12f : raised ? 0.35f : 0.6f) * sweep) * (1f - recover);
+            towards = Vector3.Lerp(towards, strikeEnd, strike);
+            towards += root.right * (-sideSign * (throughOpening ? 0.12f : raised ? 0.35f : 0.6f) * sweep) * (1f - recover);
             if (raised) towards.y = Mathf.Max(towards.y, lockedTarget.y + 0.1f * strike * (1f - recover));
             // When not raised, the sweep drifts down for variant 0 and up for variant 1.
             towards += root.up * (raised ? -0.1f : variant == 0 ? -0.14f : 0.2f) * sweep * (1f - recover);
@@ -267,7 +267,7 @@ public sealed class AuthoredAttackPose(FlinchMotion motion)
             if (throughOpening) towards.y = Mathf.Max(towards.y, sillHeight + 0.16f);
             // Recover returns the hand to the rest point.
             towards = Vector3.Lerp(towards,
-                root.TransformPoint(new Vector3(side2 * 0.38f, 1.05f, 0.24f)), recover);
+                root.TransformPoint(new Vector3(sideSign * 0.38f, 1.05f, 0.24f)), recover);
             SolveArm(strikeHand, towards, aimGoal, dt);
         }
 
@@ -277,18 +277,18 @@ public sealed class AuthoredAttackPose(FlinchMotion motion)
             var other = variant == 0 ? "L" : "R";
             var otherUpper = motion.Map["upper_arm." + other];
             SolveArm(other,
-                root.TransformPoint(new Vector3(-side2 * 0.58f, 1.1f, -0.18f)),
-                otherUpper.position - root.right * side2 * 0.55f,
+                root.TransformPoint(new Vector3(-sideSign * 0.58f, 1.1f, -0.18f)),
+                otherUpper.position - root.right * sideSign * 0.55f,
                 dt);
         }
 
         // ======= Wrist alignment — aim at target =======
         var handEnd = motion.Map[$"finger_2.03.{strikeHand}"];
-        var aimDirection = handEnd.position - hand.position;
+        var fingerDirection = handEnd.position - hand.position;
         // Skipped when either vector is near zero, where FromToRotation has no stable axis.
-        if (aimDirection.sqrMagnitude > 1e-3f && aimDir.sqrMagnitude > 1e-3f)
+        if (fingerDirection.sqrMagnitude > 1e-3f && aimDir.sqrMagnitude > 1e-3f)
             hand.rotation = Quaternion.Slerp(hand.rotation,
-                Quaternion.FromToRotation(aimDirection, aimPoint - hand.position) * hand.rotation,
+                Quaternion.FromToRotation(fingerDirection, aimPoint - hand.position) * hand.rotation,
                 strike * (1f - recover));
 
         // Limit arm rotation speed to 900 deg/s against the previous frame,
@@ -316,10 +316,10 @@ public sealed class AuthoredAttackPose(FlinchMotion motion)
         // entry and steps forward over the wind-up through the release.
         var stepFraction = Ease(0.08f, 0.64f, phase);
         // The lead side is reported as unplanted until phase 0.72.
-        motion.UnplantedFoot = phase < 0.72f ? leadhand : null;
-        var thigh = motion.Map["thigh." + leadhand];
-        var shin = motion.Map["shin." + leadhand];
-        var foot = motion.Map["foot." + leadhand];
+        motion.UnplantedFoot = phase < 0.72f ? leadSide : null;
+        var thigh = motion.Map["thigh." + leadSide];
+        var shin = motion.Map["shin." + leadSide];
+        var foot = motion.Map["foot." + leadSide];
         // The foot steps 0.55 m forward on an arc that peaks 0.15 m high at mid-step.
         var footGoal = leadFoot + root.forward * (0.55f * stepFraction) +
             root.up * (0.15f * Mathf.Sin(stepFraction * Mathf.PI));
@@ -346,7 +346,7 @@ public sealed class AuthoredAttackPose(FlinchMotion motion)
         WallSafety.Solve(thigh, shin, foot, footGoal,
             // Pole ahead of the limb.
             thigh.position + root.forward * (raised ? 0.1f : 0.65f) +
-            root.right * (-side2 * (raised ? 0.35f : 0.15f)));
+            root.right * (-sideSign * (raised ? 0.35f : 0.15f)));
         // Lag-settle the lead leg.
         var footBlend = 1f - Mathf.Exp(-dt / 0.04f);
         thigh.localRotation = Quaternion.Slerp(
