@@ -35,21 +35,21 @@ namespace Flinch.Mod
         /// kicking foot stays unplanted until scaled phase 1.45, but in Attack this line leaves it
         /// alone.
         /// </summary>
-        public void Apply(State state,float phase,Vector3 target,float dt,int side=1){side=side==0?0:1;phase*=1.6f;bool cover=state==State.UnderAttack||state==State.InspectUnder||state==State.LookUnder,kick=state==State.UnderAttack;weight=Mathf.SmoothDamp(weight,cover?1:0,ref weightVelocity,0.18f,6,dt);string use=side==1?"L":"R";float lat=side==1?-1:1;if(state!=State.Attack)motion.UnplantedFoot=kick&&phase<1.45f?use:null;
+        public void Apply(State state,float phase,Vector3 target,float dt,int side=1){side=side==0?0:1;phase*=1.6f;bool cover=state==State.UnderAttack||state==State.InspectUnder||state==State.LookUnder,kick=state==State.UnderAttack;weight=Mathf.SmoothDamp(weight,cover?1:0,ref weightVelocity,0.18f,6,dt);string kickSide=side==1?"L":"R";float lat=side==1?-1:1;if(state!=State.Attack)motion.UnplantedFoot=kick&&phase<1.45f?kickSide:null;
             // Weight under 0.005 counts as fully out of cover. The low-cover offsets apply only
             // when the opening above is lower than 0.66. e is weight squared, so the body leans in
             // later than the arms reach. k is the kick envelope: it rises over scaled phase .28 to
             // .52 and falls over .92 to 1.38. Raw phase .25 scales to .4, which gives k = 0.5.
-            ClearContact=false;if(weight<0.005f){motion.LowCoverWeight=0;return;}bool high=CoverReach.OpeningHeight(body.position,target)<0.66f;bool high2=high;motion.LowCoverWeight=high?weight:0;float e=weight*weight,k=kick?Ease(.28f,.52f,phase)*(1-Ease(.92f,1.38f,phase)):0;
+            ClearContact=false;if(weight<0.005f){motion.LowCoverWeight=0;return;}bool lowOpening=CoverReach.OpeningHeight(body.position,target)<0.66f;motion.LowCoverWeight=lowOpening?weight:0;float e=weight*weight,k=kick?Ease(.28f,.52f,phase)*(1-Ease(.92f,1.38f,phase)):0;
             var pelvis=motion.Map["pelvis"];var spine=motion.Map["spine_01"];var chest=motion.Map["chest"];var head=motion.Map["head"];
-            pelvis.position+=body.TransformDirection(new Vector3(-lat*.13f*k,high2?-.58f:-Mathf.Lerp(.24f,.08f,k),high2?0:.48f*k))*e;
+            pelvis.position+=body.TransformDirection(new Vector3(-lat*.13f*k,lowOpening?-.58f:-Mathf.Lerp(.24f,.08f,k),lowOpening?0:.48f*k))*e;
             spine.rotation=Quaternion.AngleAxis(Mathf.Lerp(60,25,k)*e,body.right)*spine.rotation;
             chest.rotation=Quaternion.AngleAxis((5-k*19)*e,body.right)*chest.rotation;motion.Map["neck"].rotation=Quaternion.AngleAxis(-20*e,body.right)*motion.Map["neck"].rotation;
             var localHead=body.InverseTransformPoint(head.position);float hy=Mathf.Lerp(.9f,localHead.y,k);float requiredPelvis=.3f+.5f*Ease(1.25f,1.55f,hy)+.25f*k;
             pelvis.position+=body.TransformDirection(new Vector3(0,Mathf.Clamp(.9f-localHead.y,-.15f,.1f)*(1-k),Mathf.Min(0,requiredPelvis-localHead.z)))*e;
             // Keeps the pelvis at least .52 up (low opening) or .6 up, and no further back than
             // -.4, so the stacked offsets cannot sink it into the floor.
-            var localPelvis=body.InverseTransformPoint(pelvis.position);localPelvis.y=Mathf.Max(high2?.52f:.6f,localPelvis.y);localPelvis.z=Mathf.Max(-.4f,localPelvis.z);pelvis.position=body.TransformPoint(localPelvis);
+            var localPelvis=body.InverseTransformPoint(pelvis.position);localPelvis.y=Mathf.Max(lowOpening?.52f:.6f,localPelvis.y);localPelvis.z=Mathf.Max(-.4f,localPelvis.z);pelvis.position=body.TransformPoint(localPelvis);
             chest.rotation=Quaternion.AngleAxis(lat*22*k*weight,body.up)*chest.rotation;
             // Removing the cached eye offset aims the eye, not the head bone, at the target. This
             // is skipped when the target is within 0.1 of the head.
@@ -57,27 +57,25 @@ namespace Flinch.Mod
             // The arms reach their full pose at weight .4. s blends toward last frame's rotation:
             // at dt 1/60, s = 1-exp(-0.303) ≈ 0.26, so about a quarter of the change lands each
             // frame.
-            for(int arm=0;arm<2;arm++){string armSide=arm==0?"L":"R";float latArm=armSide=="L"?-1:1;Transform upper=motion.Map["upper_arm."+armSide],fore=motion.Map["forearm."+armSide],hand=motion.Map["hand."+armSide];float coverHeight=high2?.55f:.44f;var cover0=body.TransformPoint(new Vector3(latArm*.42f,Mathf.Lerp(coverHeight,high2?.7f:1.12f,k),Mathf.Lerp(.12f,-.12f,k)));var shield=upper.rotation;var elbow=fore.rotation;var wrist=hand.rotation;WallSafety.Solve(upper,fore,hand,cover0,upper.position+body.TransformDirection(new Vector3(latArm*.6f,.15f,-.25f)));var iu=upper.rotation;var ie=fore.rotation;float reach=Mathf.Min(1,weight*2.5f);upper.rotation=Quaternion.Slerp(shield,iu,reach);fore.rotation=Quaternion.Slerp(elbow,ie,reach);var tip=motion.Map["finger_2.03."+armSide];var fingerError=tip.position-hand.position;if(fingerError.sqrMagnitude>.001f)hand.rotation=Quaternion.Slerp(wrist,Quaternion.FromToRotation(fingerError,body.forward)*hand.rotation,reach);float s=1-Mathf.Exp(-dt/.055f);upper.localRotation=Quaternion.Slerp(motion.PreviousRotation(upper),upper.localRotation,s);fore.localRotation=Quaternion.Slerp(motion.PreviousRotation(fore),fore.localRotation,s);hand.localRotation=Quaternion.Slerp(motion.PreviousRotation(hand),hand.localRotation,s);}
+            for(int arm=0;arm<2;arm++){string armSide=arm==0?"L":"R";float latArm=armSide=="L"?-1:1;Transform upper=motion.Map["upper_arm."+armSide],fore=motion.Map["forearm."+armSide],hand=motion.Map["hand."+armSide];float coverHeight=lowOpening?.55f:.44f;var coverHand=body.TransformPoint(new Vector3(latArm*.42f,Mathf.Lerp(coverHeight,lowOpening?.7f:1.12f,k),Mathf.Lerp(.12f,-.12f,k)));var upperRotation=upper.rotation;var foreRotation=fore.rotation;var handRotation=hand.rotation;WallSafety.Solve(upper,fore,hand,coverHand,upper.position+body.TransformDirection(new Vector3(latArm*.6f,.15f,-.25f)));var ikUpper=upper.rotation;var ikFore=fore.rotation;float reach=Mathf.Min(1,weight*2.5f);upper.rotation=Quaternion.Slerp(upperRotation,ikUpper,reach);fore.rotation=Quaternion.Slerp(foreRotation,ikFore,reach);var tip=motion.Map["finger_2.03."+armSide];var fingerDirection=tip.position-hand.position;if(fingerDirection.sqrMagnitude>.001f)hand.rotation=Quaternion.Slerp(handRotation,Quaternion.FromToRotation(fingerDirection,body.forward)*hand.rotation,reach);float s=1-Mathf.Exp(-dt/.055f);upper.localRotation=Quaternion.Slerp(motion.PreviousRotation(upper),upper.localRotation,s);fore.localRotation=Quaternion.Slerp(motion.PreviousRotation(fore),fore.localRotation,s);hand.localRotation=Quaternion.Slerp(motion.PreviousRotation(hand),hand.localRotation,s);}
             // The rest foot is captured once, on the first kick frame, from the previous pose, so
             // the kick starts where the foot was.
-            if(!kick){wasKicking=kick;return;}var thigh=motion.Map["thigh."+use];var shin=motion.Map["shin."+use];var boot=motion.Map["foot."+use];if(!wasKicking)restFoot=motion.PreviousPosition(boot);
-            if(high2)restFoot.y=Mathf.Max(restFoot.y,body.position.y+.23f);
+            if(!kick){wasKicking=kick;return;}var thigh=motion.Map["thigh."+kickSide];var shin=motion.Map["shin."+kickSide];var boot=motion.Map["foot."+kickSide];if(!wasKicking)restFoot=motion.PreviousPosition(boot);
+            if(lowOpening)restFoot.y=Mathf.Max(restFoot.y,body.position.y+.23f);
             // The strike point stays 1.05 to 1.55 ahead and at least .19 up. Under a low opening
             // it is pinned near the centre at height .205. The foot goes from rest to cover by
             // scaled phase .28, out to the strike by k, then back to rest over 1.45 to 1.85.
-            var coverFoot=body.TransformPoint(new Vector3(lat*.25f,high2?.23f:.36f,-.06f));var local=body.InverseTransformPoint(target);float clampedLat=high2?lat*.1f:Mathf.Clamp(local.x,-.32f,.32f);var strike=body.TransformPoint(new Vector3(clampedLat,Mathf.Max(.19f,local.y),Mathf.Clamp(local.z,1.05f,1.55f)));if(high2)strike.y=body.position.y+.205f;var desired=Vector3.Lerp(Vector3.Lerp(restFoot,coverFoot,Ease(0,.28f,phase)),strike,k);desired=Vector3.Lerp(desired,restFoot,Ease(1.45f,1.85f,phase));
+            var coverFoot=body.TransformPoint(new Vector3(lat*.25f,lowOpening?.23f:.36f,-.06f));var local=body.InverseTransformPoint(target);float clampedLat=lowOpening?lat*.1f:Mathf.Clamp(local.x,-.32f,.32f);var strike=body.TransformPoint(new Vector3(clampedLat,Mathf.Max(.19f,local.y),Mathf.Clamp(local.z,1.05f,1.55f)));if(lowOpening)strike.y=body.position.y+.205f;var desired=Vector3.Lerp(Vector3.Lerp(restFoot,coverFoot,Ease(0,.28f,phase)),strike,k);desired=Vector3.Lerp(desired,restFoot,Ease(1.45f,1.85f,phase));
             var thighRotation=thigh.rotation;var shinRotation=shin.rotation;var footRotation=boot.rotation;
-            WallSafety.Solve(thigh,shin,boot,desired,thigh.position+body.TransformDirection(new Vector3(lat*.55f,high2?-.35f:.1f,high2?-.65f:.6f)));var ikThigh=thigh.rotation;var ikShin=shin.rotation;
-            float reach2=weight;
-            thigh.rotation=Quaternion.Slerp(thighRotation,ikThigh,reach2);shin.rotation=Quaternion.Slerp(shinRotation,ikShin,reach2);
+            WallSafety.Solve(thigh,shin,boot,desired,thigh.position+body.TransformDirection(new Vector3(lat*.55f,lowOpening?-.35f:.1f,lowOpening?-.65f:.6f)));var ikThigh=thigh.rotation;var ikShin=shin.rotation;
+            thigh.rotation=Quaternion.Slerp(thighRotation,ikThigh,weight);shin.rotation=Quaternion.Slerp(shinRotation,ikShin,weight);
             // Legs use a shorter smoothing time than arms: at dt 1/60, c2 ≈ 0.31.
-            boot.rotation=Quaternion.Slerp(footRotation,body.rotation*neutralFoot[side],reach2);float c2=1-Mathf.Exp(-dt/.045f);
+            boot.rotation=Quaternion.Slerp(footRotation,body.rotation*neutralFoot[side],weight);float c2=1-Mathf.Exp(-dt/.045f);
             thigh.localRotation=Quaternion.Slerp(motion.PreviousRotation(thigh),thigh.localRotation,c2);
             shin.localRotation=Quaternion.Slerp(motion.PreviousRotation(shin),shin.localRotation,c2);
             boot.localRotation=Quaternion.Slerp(motion.PreviousRotation(boot),boot.localRotation,c2);
-            var thighEnd=boot.position;
             // Contact counts only when both leg segments are unobstructed.
-            ClearContact=KickOcclusion.ClearTube(thigh.position,shin.position,.07f)&&KickOcclusion.ClearTube(shin.position,thighEnd,.065f);
+            ClearContact=KickOcclusion.ClearTube(thigh.position,shin.position,.07f)&&KickOcclusion.ClearTube(shin.position,boot.position,.065f);
             wasKicking=kick;
         }
         /// <summary>
@@ -93,7 +91,7 @@ namespace Flinch.Mod
         /// <summary>
         /// Overlaps with the enemy's own colliders and with any player-owned collider are ignored.
         /// </summary>
-        private bool ClearSegment(Vector3 a,Vector3 b,float r)=>!Physics.OverlapCapsule(a,b,r,WorldQueries.Mask,QueryTriggerInteraction.Ignore).Any(c=>!WorldQueries.Self(c)&&!(bool)WorldQueries.PlayerOwner(c));
+        private bool ClearSegment(Vector3 a,Vector3 b,float r)=>!Physics.OverlapCapsule(a,b,r,WorldQueries.Mask,QueryTriggerInteraction.Ignore).Any(c=>!WorldQueries.Self(c)&&!WorldQueries.PlayerOwner(c));
         private bool Clear()=>ClearSegment(joints[0].position,joints[1].position,.08f)&&ClearSegment(joints[1].position,joints[2].position,.07f)&&ClearSegment(joints[3].position,joints[4].position,.08f)&&ClearSegment(joints[4].position,joints[5].position,.07f);
         public void Apply(float dt)
         {
@@ -146,7 +144,7 @@ namespace Flinch.Mod
             var p=Point(player);
             // Hidden means crouched or crawling with some other solid within 1.1 overhead. The
             // player's own colliders and tumble objects don't count.
-            return Physics.RaycastAll(p,Vector3.up,1.1f,WorldQueries.Mask,QueryTriggerInteraction.Ignore).Any(hit=>!WorldQueries.Self(hit.collider)&&!hit.collider.transform.IsChildOf(player.transform)&&!(bool)hit.collider.GetComponentInParent<PlayerTumble>());
+            return Physics.RaycastAll(p,Vector3.up,1.1f,WorldQueries.Mask,QueryTriggerInteraction.Ignore).Any(hit=>!WorldQueries.Self(hit.collider)&&!hit.collider.transform.IsChildOf(player.transform)&&!hit.collider.GetComponentInParent<PlayerTumble>());
         }
         public static bool Detect(Transform body,PlayerAvatar player,out Vector3 point)
         {
@@ -155,9 +153,9 @@ namespace Flinch.Mod
             // than .25 behind.
             point=Point(player);var local=body.InverseTransformPoint(point);if(Mathf.Abs(local.y)>.85f||new Vector2(local.x,local.z).magnitude>3f||local.z<-.25f)return false;
             // Sight holds if any of nine low origins .3 ahead has a clear thin tube to the player.
-            foreach(float avatarHeight in new[]{.14f,.24f,.36f})
+            foreach(float originHeight in new[]{.14f,.24f,.36f})
             foreach(float xOffset in new[]{-.28f,0,.28f})
-            if(WorldQueries.ClearTube(body.TransformPoint(new Vector3(xOffset,avatarHeight,.3f)),point,.045f))return true;
+            if(WorldQueries.ClearTube(body.TransformPoint(new Vector3(xOffset,originHeight,.3f)),point,.045f))return true;
             return false;
         }
         public static bool KickClear(Vector3 position,Quaternion facing,Vector3 target,int side)
@@ -196,7 +194,7 @@ namespace Flinch.Mod
             {
                 var point=Vector3.Lerp(body,target,amount);point.y=body.y+.08f;
                 foreach(var hit in Physics.RaycastAll(point,Vector3.up,1.2f,WorldQueries.Mask,QueryTriggerInteraction.Ignore))
-                    if(!WorldQueries.Self(hit.collider)&&!(bool)WorldQueries.PlayerOwner(hit.collider)&&hit.normal.y<-.5f)height=Mathf.Min(height,hit.point.y-body.y);
+                    if(!WorldQueries.Self(hit.collider)&&!WorldQueries.PlayerOwner(hit.collider)&&hit.normal.y<-.5f)height=Mathf.Min(height,hit.point.y-body.y);
             }
             return height;
         }
