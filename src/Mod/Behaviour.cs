@@ -35,12 +35,12 @@ public sealed class BodySteering
         // Near-zero velocity keeps the current facing, and Reversing stays false.
         if (velocity.sqrMagnitude < 1e-3f) return;
         var desiredPose = Quaternion.LookRotation(velocity);
-        var forward = WallSafety.ClearStepPose(body, desiredPose, duck);
+        var desiredPoseClear = WallSafety.ClearStepPose(body, desiredPose, duck);
         // Uses how well the current facing lines up with the velocity, the clear-step result for
         // the desired pose, and whether duck is over 0.1.
         Reversing = NativeBehaviour.ReverseThroughNeck(
             Vector3.Dot(current * Vector3.forward, velocity.normalized),
-            forward, duck > 0.1f);
+            desiredPoseClear, duck > 0.1f);
         if (Reversing)
         {
             // While reversing, speed is capped at 1 and the turn rate is zeroed so yaw smoothing

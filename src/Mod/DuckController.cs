@@ -22,7 +22,7 @@ public sealed class DuckController
         this.body = body; torso = body.Find("Torso").GetComponent<CapsuleCollider>(); head = body.Find("Head").GetComponent<CapsuleCollider>();
         // The standing head centre in head-bone space, so Pose can measure where the head really
         // ends up. Requires a "head" bone.
-        headOffset = motion.Map["head"].InverseTransformPoint(body.TransformPoint(new Vector3(0, 2.02f, .24f)));
+        headOffset = motion.Map["head"].InverseTransformPoint(body.TransformPoint(HeadBase));
     }
     public void Plan(Vector3 direction, float dt)
     {
@@ -77,7 +77,7 @@ public sealed class DuckController
             // After bending, pulls the head toward its target height. With poseWeight 1, a head at
             // 1.5 moves the pelvis down 0.18. The shift is clamped to -0.35..0.15.
             float current = body.InverseTransformPoint(motion.Map["head"].TransformPoint(headOffset)).y;
-            float target = Mathf.Lerp(2.02f, 1.32f, poseWeight);
+            float target = Mathf.Lerp(HeadBase.y, HeadLow.y, poseWeight);
             pelvis.position += Vector3.up * Mathf.Clamp(target - current, -.35f, .15f) * poseWeight;
         }
     }

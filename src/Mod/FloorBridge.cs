@@ -40,11 +40,11 @@ public static class FloorBridge
             if (!Support(point, out var ground)
                 || Mathf.Abs(ground.y - y) > 0.34f)
                 return false;
-            var height = DuckController.RequiredAt(ground, to - from);
-            if (!WallSafety.ClearStepPose(ground, rotation, height))
+            var duck = DuckController.RequiredAt(ground, to - from);
+            if (!WallSafety.ClearStepPose(ground, rotation, duck))
                 return false;
             // Crouch is set if any sample needs ducking.
-            crouch |= height > 0.01f;
+            crouch |= duck > 0.01f;
             path.Add(ground);
             y = ground.y;
         }
