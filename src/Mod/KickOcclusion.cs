@@ -40,12 +40,12 @@ public static class KickOcclusion
         out float thickness)
     {
         thickness = 0;
-        var bounds = collider.bounds.size;
+        var size = collider.bounds.size;
         // Anything taller than 1.65 m or wider than 2 m always blocks.
-        if (bounds.y > 1.65f ||
-            Mathf.Max(bounds.x, bounds.z) > 2f)
+        if (size.y > 1.65f ||
+            Mathf.Max(size.x, size.z) > 2f)
             return false;
-        var prop = bounds.x <= 0.22f && bounds.z <= 0.22f;
+        var prop = size.x <= 0.22f && size.z <= 0.22f;
         var hit = Chord(collider, point, direction, out thickness);
         // A chord thicker than about 0.2 m blocks.
         if (hit && thickness > 0.201f)
@@ -55,7 +55,7 @@ public static class KickOcclusion
             // Without a chord, a small prop counts with its bounds width.
             if (!prop)
                 return false;
-            thickness = Mathf.Max(bounds.x, bounds.z);
+            thickness = Mathf.Max(size.x, size.z);
         }
         if (prop)
             return true;

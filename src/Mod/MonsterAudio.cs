@@ -17,11 +17,11 @@ public sealed class MonsterAudio
     public MonsterAudio(Transform body)
     {
         this.body = body;
-        voice = source("voice", 1.6f, 25); hurt = source("hurt", 1.2f, 22); feet = source("feet", 0.1f, 18);
-        impact = source("impact", 1, 22);
-        breath = source("breathing", 1.6f, 8); breath.loop = true;
-        localCue = source("local surprise", 1.6f, 15); localCue.spatialBlend = 0;
-        ambience = source("local ambience", 1, 20); ambience.spatialBlend = 0;
+        voice = AddSource("voice", 1.6f, 25); hurt = AddSource("hurt", 1.2f, 22); feet = AddSource("feet", 0.1f, 18);
+        impact = AddSource("impact", 1, 22);
+        breath = AddSource("breathing", 1.6f, 8); breath.loop = true;
+        localCue = AddSource("local surprise", 1.6f, 15); localCue.spatialBlend = 0;
+        ambience = AddSource("local ambience", 1, 20); ambience.spatialBlend = 0;
         filters = new[] { voice, hurt, feet, impact, breath }.Select(s => s.gameObject.AddComponent<AudioLowPassFilter>()).ToArray();
         // A 20000 Hz cutoff leaves a source effectively unfiltered until Breathing runs its first
         // wall test.
@@ -93,7 +93,7 @@ public sealed class MonsterAudio
         foreach (var filter in filters) filter.cutoffFrequency = hidden ? 1600 : 20000;
     }
     public void Stop() { voice.Stop(); hurt.Stop(); feet.Stop(); impact.Stop(); breath.Stop(); localCue.Stop(); ambience.Stop(); }
-    private AudioSource source(string name, float height, float range)
+    private AudioSource AddSource(string name, float height, float range)
     {
         var holder = new GameObject("Flinch audio " + name); holder.transform.SetParent(body, false);
         holder.transform.localPosition = Vector3.up * height;

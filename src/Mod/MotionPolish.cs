@@ -28,20 +28,20 @@ public sealed class MotionPolish
         // Pace reaches 1 at 2 units per second of movement.
         float pace = Mathf.Clamp01(motion.DistanceMoved / Mathf.Max(dt, .001f) / 2);
         float gait = motion.GaitPhase * Mathf.PI * 2;
-        bone(motion, body, "pelvis", Vector3.up, Mathf.Sin(gait) * (running ? 3 : 1.6f) * pace);
-        bone(motion, body, "chest", Vector3.forward, -turn * .035f + Mathf.Sin(gait) * (running ? 3 : 1.2f) * pace);
-        bone(motion, body, "spine_01", Vector3.right, (running ? 4 : 0) * pace);
-        bone(motion, body, "neck", Vector3.right, Mathf.Sin(Time.time * 2.5f) * .8f * (1 - pace));
+        RotateBone(motion, body, "pelvis", Vector3.up, Mathf.Sin(gait) * (running ? 3 : 1.6f) * pace);
+        RotateBone(motion, body, "chest", Vector3.forward, -turn * .035f + Mathf.Sin(gait) * (running ? 3 : 1.2f) * pace);
+        RotateBone(motion, body, "spine_01", Vector3.right, (running ? 4 : 0) * pace);
+        RotateBone(motion, body, "neck", Vector3.right, Mathf.Sin(Time.time * 2.5f) * .8f * (1 - pace));
         // The flinch lasts .28 s. sin·(1-t) is zero at both ends and peaks early. hurtAt starts at
         // -100 so nothing plays before the first hit.
         float hurt = Mathf.Clamp01((Time.time - hurtAt) / .28f);
         if (hurt < 1)
         {
             float flinch = Mathf.Sin(hurt * Mathf.PI) * (1 - hurt);
-            bone(motion, body, "chest", Vector3.right, -8 * flinch); bone(motion, body, "neck", Vector3.right, 4 * flinch);
+            RotateBone(motion, body, "chest", Vector3.right, -8 * flinch); RotateBone(motion, body, "neck", Vector3.right, 4 * flinch);
         }
     }
-    private static void bone(FlinchMotion motion, Transform body, string name, Vector3 axis, float degrees)
+    private static void RotateBone(FlinchMotion motion, Transform body, string name, Vector3 axis, float degrees)
     {
         // Bones missing from the map are skipped. The offset is applied around a body-relative
         // axis on top of the bone's current world rotation.

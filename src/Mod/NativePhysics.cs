@@ -19,12 +19,12 @@ public static class NativePhysics
         rb.angularDamping = 5f;
         rb.interpolation = RigidbodyInterpolation.Interpolate;
         rb.collisionDetectionMode = CollisionDetectionMode.Discrete;
-        var com = new GameObject("Center of Mass").transform;
-        com.SetParent(go.transform, false);
-        com.localPosition = new Vector3(0f, .8f, -.15f);
+        var centerOfMass = new GameObject("Center of Mass").transform;
+        centerOfMass.SetParent(go.transform, false);
+        centerOfMass.localPosition = new Vector3(0f, .8f, -.15f);
 
-        var pv = go.AddComponent<PhotonView>();
-        var ptv = go.AddComponent<PhotonTransformView>();
+        var view = go.AddComponent<PhotonView>();
+        var transformView = go.AddComponent<PhotonTransformView>();
         var roomCheck = go.AddComponent<RoomVolumeCheck>();
         roomCheck.CheckPosition = new Vector3(0f, 1.1f, 0f);
         var phys = go.AddComponent<PhysGrabObject>();
@@ -88,9 +88,9 @@ public static class NativePhysics
         Capsule(go, "Head", new Vector3(0f,2.02f,.24f), .35f, .7f, material);
         var feet = new GameObject("Feet support");
         feet.transform.SetParent(go.transform,false); feet.layer=go.layer; feet.tag="Phys Grab Object";
-        var padOnly=feet.AddComponent<BoxCollider>();
-        padOnly.center=new Vector3(0f,.06f,-.10f); padOnly.size=new Vector3(.64f,.12f,.64f);
-        padOnly.sharedMaterial=material;
+        var pad=feet.AddComponent<BoxCollider>();
+        pad.center=new Vector3(0f,.06f,-.10f); pad.size=new Vector3(.64f,.12f,.64f);
+        pad.sharedMaterial=material;
         feet.AddComponent<PhysGrabObjectCollider>();
         WallSafety.AddHitShapes(bones,go.layer);
 
@@ -105,8 +105,8 @@ public static class NativePhysics
         }
         // Photon serializes observed components in list order, so every client must build this
         // list the same way.
-        pv.ObservedComponents = new System.Collections.Generic.List<Component>{ptv,phys,impact};
-        pv.Synchronization = ViewSynchronization.ReliableDeltaCompressed;
+        view.ObservedComponents = new System.Collections.Generic.List<Component>{transformView,phys,impact};
+        view.Synchronization = ViewSynchronization.ReliableDeltaCompressed;
     }
 
     static void Capsule(GameObject root, string name, Vector3 center, float radius, float height, PhysicsMaterial material)
@@ -270,7 +270,7 @@ public sealed class NativePresenceCycle : MonoBehaviourPunCallbacks, IPunObserva
             stream.SendNext(recoveryHealth); stream.SendNext(recoveryCooldown); stream.SendNext(recoverySerial);
         } else {
             bool wasInitialized=(bool)stream.ReceiveNext(); float requestedPause=(float)stream.ReceiveNext();
-            float mine=(float)stream.ReceiveNext(),desp=(float)stream.ReceiveNext(); bool spawned=(bool)stream.ReceiveNext();
+            float spawnedTimer=(float)stream.ReceiveNext(),despawnedTimer=(float)stream.ReceiveNext(); bool spawned=(bool)stream.ReceiveNext();
             int receivedEpoch=(int)stream.ReceiveNext();
             bool used=(bool)stream.ReceiveNext(); bool hasSpawnPoint=(bool)stream.ReceiveNext();
             Vector3 spawnPosition=(Vector3)stream.ReceiveNext();
@@ -281,7 +281,7 @@ public sealed class NativePresenceCycle : MonoBehaviourPunCallbacks, IPunObserva
             // recovery serial, are then dropped whole.
             if (info.Sender!=PhotonNetwork.MasterClient||receivedEpoch<Epoch||serial<recoverySerial) return;
             recoverySerial=serial;
-            initialized=wasInitialized; pause=requestedPause; parent.SpawnedTimer=mine; parent.DespawnedTimer=desp;
+            initialized=wasInitialized; pause=requestedPause; parent.SpawnedTimer=spawnedTimer; parent.DespawnedTimer=despawnedTimer;
             Fields.Set(parent,"Spawned",spawned); Epoch=receivedEpoch;
             recoveryHealth=respawnHealth; recoveryCooldown=Mathf.Max(0f,cooldown);
             // Clients restore dormant readiness whenever the master reports the actor as
@@ -348,7 +348,7 @@ public sealed class NativeRoaming
             // The point is jittered up to 3 units and snapped to the NavMesh within 5 units. It
             // must also have Default-layer ground within 5 units below, otherwise the roamer idles
             // 2 to 5 seconds.
-            if(point&&UnityEngine.AI.NavMesh.SamplePosition(point.transform.position+UnityEngine.Random.insideUnitSphere*3f,out var hit,5f,-1)
+            if(point&&UnityEngine.AI.NavMesh.SamplePosition(point.transform.position+UnityEngine.Random.insideUnitSphere*3f,out var hit,5f,UnityEngine.AI.NavMesh.AllAreas)
                 && UnityEngine.Physics.Raycast(hit.position,UnityEngine.Vector3.down,5f,UnityEngine.LayerMask.GetMask("Default"))){destination=hit.position;clock.Select();Plugin.Instance.CombatLog("FLINCH_ROAM: Robe level point selected");}
             else clock.Idle(UnityEngine.Random.Range(2f,5f));
         } return clock.Selected?destination:body;

@@ -118,9 +118,9 @@ namespace Flinch.Mod
                 // Loose cargo counts only when it sticks out of the cart box grown by .08.
                 if (grab && grab.playerGrabbing.Count <= 0 && cargo.Contains(grab))
                 {
-                    var later = bounds;
-                    later.Expand(.08f);
-                    if (later.Contains(collider.bounds.min)) return !later.Contains(collider.bounds.max);
+                    var grown = bounds;
+                    grown.Expand(.08f);
+                    if (grown.Contains(collider.bounds.min)) return !grown.Contains(collider.bounds.max);
                 }
 
                 return true;
@@ -135,13 +135,13 @@ namespace Flinch.Mod
                 if (Obstructs(hit.collider)) limit = Mathf.Min(limit, Mathf.Max(0, hit.distance - .06f));
 
             if (!SideSupported(bounds, Vector3.zero)) return 0f;
-            float checked_ = 0f;
+            float probed = 0f;
 
-            while (checked_ < limit)
+            while (probed < limit)
             {
-                float next = Mathf.Min(limit, checked_ + .2f);
-                if (!SideSupported(bounds, side * next)) return checked_;
-                checked_ = next;
+                float next = Mathf.Min(limit, probed + .2f);
+                if (!SideSupported(bounds, side * next)) return probed;
+                probed = next;
             }
 
             return limit;
@@ -288,7 +288,7 @@ namespace Flinch.Mod
             if (clearSurface > (alreadyAssisting ? 1.2f : .9f))
             {
                 StopCartAssist(dt);
-                return desired.normalized * 1f;
+                return desired.normalized;
             }
 
             // The clear direction and line stay fixed for each cart until the heading turns past
@@ -311,8 +311,8 @@ namespace Flinch.Mod
             }
 
             var sideAxis = Vector3.Cross(Vector3.up, clearForward);
-            var support = bounds.extents;
-            float clearHalf = Mathf.Abs(sideAxis.x) * support.x + Mathf.Abs(sideAxis.z) * support.z;
+            var extents = bounds.extents;
+            float clearHalf = Mathf.Abs(sideAxis.x) * extents.x + Mathf.Abs(sideAxis.z) * extents.z;
             float offset = Vector3.Dot(bounds.center, sideAxis) - clearLine;
             // targetRight is the travel toward -sideAxis, and targetLeft the travel toward
             // +sideAxis, that leaves .5 between the cart edge and the path line. clearHalf .4 and
@@ -458,7 +458,7 @@ namespace Flinch.Mod
             if (action == ObstructionAction.Warn) Warning?.Invoke(contact);
             if (action != ObstructionAction.Break) return;
 
-            bool hinged = false;
+            bool broke = false;
             OwnNoiseUntil = Time.time + 1f;
 
             // Truck doors, carts and items are never broken.
@@ -470,17 +470,17 @@ namespace Flinch.Mod
                 if (hinge)
                 {
                     hinge.DestroyHinge();
-                    hinged = true;
+                    broke = true;
                 }
                 else if (breakable && !breakable.destroyDisable && !Fields.Get<bool>(breakable, "isIndestructible"))
                 {
                     breakable.BreakHeavy(contact, true, 0);
                     breakable.DestroyObject(true, false);
-                    hinged = true;
+                    broke = true;
                 }
             }
 
-            if (hinged)
+            if (broke)
             {
                 OwnNoiseUntil = Time.time + 1f;
                 Plugin.Instance.CombatLog("FLINCH_OBSTRUCTION: native break applied");

@@ -16,9 +16,9 @@ public static class PlayerBody
         // If the current pose cannot strike, aim at the nearest body point to the midpoint of the
         // shoulders.
         if (TryAttackFrom(root.position,root.rotation,motion,p,motion.AttackVariant,out var strike)) return strike;
-        Vector3 hand=(motion.Map["upper_arm.L"].position+motion.Map["upper_arm.R"].position)*.5f;
+        Vector3 shoulders=(motion.Map["upper_arm.L"].position+motion.Map["upper_arm.R"].position)*.5f;
         var collider=Collider(p);
-        return collider ? ContactPoint(collider,hand) : Aim(p);
+        return collider ? ContactPoint(collider,shoulders) : Aim(p);
     }
     /// <summary>
     /// Moves 4 cm from the surface toward the centre, so the point sits inside the collider rather
@@ -71,10 +71,10 @@ public static class PlayerBody
         // The swing shifts the body back 0.9 m, and floor must exist there as well.
         if (!GroundSupport.Floor(futurePlant,.09f,.09f,out _)) return false;
         var visual=motion.Visual.parent;
-        var hand=motion.Map[variant==0?"upper_arm.R":"upper_arm.L"];
+        var upperArm=motion.Map[variant==0?"upper_arm.R":"upper_arm.L"];
         // Re-expresses the shoulder's offset from the visual root at the candidate pose, so
         // hypothetical positions can be tested.
-        var shoulder=position+rotation*visual.InverseTransformPoint(hand.position);
+        var shoulder=position+rotation*visual.InverseTransformPoint(upperArm.position);
         var strike=ContactPoint(collider,shoulder);
         if (ClearReach(shoulder,strike,collider.transform,false)) { target=strike; return true; }
         // The live collider surface is authoritative at several attainable heights.

@@ -15,7 +15,7 @@ public static class SoulDrop
             {
                 var view = existing.GetComponent<PhotonView>();
                 var data = view ? view.InstantiationData as object[] : null;
-                if (data is { Length: 2 } && data[0] as string == "FlinchSoul" && data[1] is int player && player == ownerView) return true;
+                if (data is { Length: 2 } && data[0] as string == "FlinchSoul" && data[1] is int owner && owner == ownerView) return true;
             }
         var prefab = AssetManager.instance.enemyValuableBig;
         var spawned = SemiFunc.IsMultiplayer()

@@ -31,11 +31,11 @@ public static class StairAssist
         if (!NavMesh.SamplePosition(body, out var origin, .6f, NavMesh.AllAreas)) return 0;
         var path = new NavMeshPath();
         if (!NavMesh.CalculatePath(origin.position, step.position, NavMesh.AllAreas, path) || path.status != NavMeshPathStatus.PathComplete) return 0;
-        float distanceAlongStep = 0;
-        for (int i = 1; i < path.corners.Length; i++) distanceAlongStep += Vector3.Distance(path.corners[i - 1], path.corners[i]);
-        if (distanceAlongStep > 1.3f) return 0;
+        float pathLength = 0;
+        for (int i = 1; i < path.corners.Length; i++) pathLength += Vector3.Distance(path.corners[i - 1], path.corners[i]);
+        if (pathLength > 1.3f) return 0;
         // Body clearance is checked 0.025 m above the step, both in place and 0.22 m ahead.
-        var height2 = body + Vector3.up * (height + .025f);
-        return WallSafety.ClearPose(height2, rotation, duck) && WallSafety.ClearPose(height2 + direction.normalized * .22f, rotation, duck) ? height : 0;
+        var raised = body + Vector3.up * (height + .025f);
+        return WallSafety.ClearPose(raised, rotation, duck) && WallSafety.ClearPose(raised + direction.normalized * .22f, rotation, duck) ? height : 0;
     }
 }

@@ -58,14 +58,14 @@ namespace Flinch.Mod
             // Close-in probes at 0.22 and 0.12 still find support when the full travel distance
             // lands past an edge.
             if (!supported) foreach (float probe in SupportProbes) if (supported = GroundSupport.Floor(
-                body + dir * probe, .34f, .5f, out GroundPoint look)) break;
+                body + dir * probe, .34f, .5f, out _)) break;
             if (!supported) return;
 
             // True when the move direction points more than about 104° away from facing (dot below
             // -0.25).
-            bool wallAhead = Vector3.Dot(rotation * Vector3.forward, dir) < -.25f;
-            float rise = GroundSupport.NextStepRise(body, dir, wallAhead, hasGround, supportedGround);
-            if (stairGrade > .15f && hasGround && !wallAhead &&
+            bool backwards = Vector3.Dot(rotation * Vector3.forward, dir) < -.25f;
+            float rise = GroundSupport.NextStepRise(body, dir, backwards, hasGround, supportedGround);
+            if (stairGrade > .15f && hasGround && !backwards &&
                 GroundSupport.Floor(body + dir * .38f, .34f, .12f, out GroundPoint climbed))
             {
                 float measured = climbed.Position.y - body.y;
@@ -118,7 +118,7 @@ namespace Flinch.Mod
                 if (stairGrade < -.15f && target.sqrMagnitude > .36f)
                 {
                     float deviation = Mathf.Clamp(stairSurface - rb.position.y, -.16f, .16f);
-                    supportedFall = Mathf.Clamp(stairGrade * target.magnitude + deviation * 5f, -3.5f, -.25f);
+                    supportedFall = Mathf.Clamp(stairGrade * target.magnitude + deviation * 5f, -MaxStairFallSpeed, -.25f);
                 }
                 // This only slows a fall and never pushes upward.
                 if (v.y < supportedFall) rb.linearVelocity = new Vector3(v.x, supportedFall, v.z);
@@ -140,9 +140,9 @@ namespace Flinch.Mod
                 if (WallSafety.ClearStepPose(step, rb.rotation, duck))
                 {
                     rb.position = step;
-                    Vector3 vv = rb.linearVelocity;
+                    Vector3 lifted = rb.linearVelocity;
                     // Downward speed is cleared so gravity doesn't undo the lift.
-                    if (vv.y < 0f) rb.linearVelocity = new Vector3(vv.x, 0f, vv.z);
+                    if (lifted.y < 0f) rb.linearVelocity = new Vector3(lifted.x, 0f, lifted.z);
                     if (!firstGeometryStep)
                     {
                         Vector3 before = new Vector3(v.x, 0f, v.z);
