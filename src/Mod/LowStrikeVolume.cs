@@ -24,7 +24,7 @@ public sealed class LowStrikeVolume
         // The box spans about 0.1–1.8 m ahead, 0.07–0.61 m up and ±0.62 m sideways.
         var center = body.TransformPoint(new Vector3(0f, 0.34f, 0.95f));
         if (!Physics.OverlapBox(center, new Vector3(0.62f, 0.27f, 0.85f), body.rotation,
-                ~0, QueryTriggerInteraction.Ignore).Contains(target))
+                Physics.AllLayers, QueryTriggerInteraction.Ignore).Contains(target))
             return false;
         // Contact is measured from the same low origin the approach tubes use.
         var contact = target.ClosestPoint(body.TransformPoint(new Vector3(0f, 0.2f, 0.16f)));

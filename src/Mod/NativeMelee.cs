@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
-using Game=Flinch.Core;
+using Core=Flinch.Core;
 
 namespace Flinch.Mod;
 
@@ -9,7 +9,7 @@ namespace Flinch.Mod;
 public sealed class NativeMelee
 {
     /// <summary>
-    /// Same radius as the .18 distance threshold in ClearContact.
+    /// Also the distance threshold in ClearContact.
     /// </summary>
     private const float ContactRadius=.18f;
     /// <summary>
@@ -74,7 +74,7 @@ public sealed class NativeMelee
     private static bool ClearContact(Collider target,Vector3 wrist,Vector3 finger)
     {
         var point=target.ClosestPoint(finger);
-        return (point-finger).sqrMagnitude<=.1800f*.1800f &&
+        return (point-finger).sqrMagnitude<=ContactRadius*ContactRadius &&
             WorldQueries.ClearTube(wrist,point,.045f);
     }
     private readonly GameObject volume;
@@ -116,7 +116,7 @@ public sealed class NativeMelee
         });
     }
     public void Stop()=>volume.SetActive(false);
-    public void Tick(Game.State state,float phase,int nextSequence,
+    public void Tick(Core.State state,float phase,int nextSequence,
         int variant,FlinchMotion motion,int damage)
     {
         string side=variant==0?"R":"L";
@@ -132,7 +132,7 @@ public sealed class NativeMelee
         }
         // The window is judged over the whole phase interval since the last tick, so a short
         // window cannot fall between frames.
-        bool strike=Game.MeleeWindow.Active(state,previousPhase,phase);
+        bool strike=Core.MeleeWindow.Active(state,previousPhase,phase);
         if (strike)
         {
             var min=Vector3.Min(Vector3.Min(hand,tip),Vector3.Min(previousHand,previousTip));

@@ -121,10 +121,10 @@ namespace Flinch.Mod {
             UnityEngine.AI.NavMeshAgent agent = actor.AddComponent<UnityEngine.AI.NavMeshAgent>(); agent.enabled = false; agent.radius = 0.48f; agent.height = 2.30f; agent.baseOffset = 0; agent.updatePosition = false; agent.updateRotation = false; agent.stoppingDistance = 1.05f; agent.autoTraverseOffMeshLink = false; agent.obstacleAvoidanceType = UnityEngine.AI.ObstacleAvoidanceType.HighQualityObstacleAvoidance;
             EnemyNavMeshAgent nativeAgent = actor.AddComponent<EnemyNavMeshAgent>(); nativeAgent.updateRotation = false; nativeAgent.enabled = false;
             NativePhysics.Build(physics, enemy, actor.transform, bones); physics.SetActive(false);
-            FlinchActor actorComponent = actor.AddComponent<FlinchActor>(); NativePresenceCycle transport = root.AddComponent<NativePresenceCycle>();
+            FlinchActor actorComponent = actor.AddComponent<FlinchActor>(); NativePresenceCycle presence = root.AddComponent<NativePresenceCycle>();
             // The root must already carry a PhotonView at this point. A null here throws and
             // aborts initialization.
-            PhotonView rootView = root.GetComponent<PhotonView>(); rootView.ObservedComponents = new System.Collections.Generic.List<Component>{transport}; rootView.Synchronization = ViewSynchronization.Unreliable;
+            PhotonView rootView = root.GetComponent<PhotonView>(); rootView.ObservedComponents = new System.Collections.Generic.List<Component>{presence}; rootView.Synchronization = ViewSynchronization.Unreliable;
             PhotonView actorView = actor.GetComponent<PhotonView>(); actorView.ObservedComponents = new System.Collections.Generic.List<Component>{actorComponent}; actorView.Synchronization = ViewSynchronization.Unreliable;
             // The completed-level minimum is one no run reaches, so this setup enters a level only
             // through the GetEnemy swap or the test key.
@@ -146,9 +146,9 @@ namespace Flinch.Mod {
             if (!ActiveLevel() || !SemiFunc.NoTextInputsActive() || (MenuPageEsc.instance && MenuPageEsc.instance.gameObject.activeInHierarchy)) return;
             // Only one successfully initialized instance is allowed at a time.
             if (FlinchActor.Live && FlinchActor.Live.InitializationSucceeded) { Notice("Нелюдим уже находится на уровне"); return; }
-            PlayerAvatar player = PlayerAvatar.instance; if (!player) return; Vector3 normalPosition; Quaternion normalRotation;
-            if (!SpawnPlacement.NearPlayer(player, out normalPosition, out normalRotation)) { Notice("Рядом нет свободного места для Нелюдима"); return; }
-            GameObject instance = global::REPOLib.Modules.NetworkPrefabs.SpawnNetworkPrefab(Prefab, normalPosition, normalRotation, 0, new object[]{true});
+            PlayerAvatar player = PlayerAvatar.instance; if (!player) return; Vector3 spawnPosition; Quaternion spawnRotation;
+            if (!SpawnPlacement.NearPlayer(player, out spawnPosition, out spawnRotation)) { Notice("Рядом нет свободного места для Нелюдима"); return; }
+            GameObject instance = global::REPOLib.Modules.NetworkPrefabs.SpawnNetworkPrefab(Prefab, spawnPosition, spawnRotation, 0, new object[]{true});
             if (!instance) { Notice("Не удалось создать Нелюдима — подробности в журнале"); return; }
             // The test flag is set before activation so code that runs on activation can see it.
             FlinchActor actor = instance.GetComponentInChildren<FlinchActor>(true); if (actor) actor.TestSummon = true; instance.SetActive(true);
@@ -221,8 +221,8 @@ namespace Flinch.Mod {
             float[] radii = {.65f, .85f, 1.1f, 1.35f, 1.6f, 1.85f}; float[] angles = {0, -30, 30, -60,60,-90,90,180};
             // If the target can already be faced from the current body position, result stays at
             // body.
-            Vector3 facing; if (PlayerBody.TryFaceColliderFrom(body, rotation, motion, target, variant, out facing)) return true;
-            Vector3 down; if (!GroundSupport.NavProjection(body, out down)) return false;
+            if (PlayerBody.TryFaceColliderFrom(body, rotation, motion, target, variant, out _)) return true;
+            Vector3 start; if (!GroundSupport.NavProjection(body, out start)) return false;
             // Candidates spread from the side of the player facing the body. If the body stands
             // directly above or below, rotation*back is used instead. When floor and body heights
             // differ by 0.45 or more, both heights are tried.
@@ -235,11 +235,11 @@ namespace Flinch.Mod {
                 UnityEngine.AI.NavMeshHit hit;
                 // Samples that snap more than 0.45 off the tested height are rejected, since they
                 // lie on another floor.
-                if (!UnityEngine.AI.NavMesh.SamplePosition(candidate, out hit, .55f, -1) || Mathf.Abs(hit.position.y-height)>.45f) continue;
+                if (!UnityEngine.AI.NavMesh.SamplePosition(candidate, out hit, .55f, UnityEngine.AI.NavMesh.AllAreas) || Mathf.Abs(hit.position.y-height)>.45f) continue;
                 GroundPoint stand; if (!GroundSupport.Floor(hit.position,.3f,.35f,out stand)) continue;
-                if (!PlayerBody.TryFaceColliderFrom(stand.Position, rotation, motion, target, variant, out facing)) continue;
+                if (!PlayerBody.TryFaceColliderFrom(stand.Position, rotation, motion, target, variant, out _)) continue;
                 // Only spots reachable by a complete path from the body's nav projection count.
-                if (!UnityEngine.AI.NavMesh.CalculatePath(down, hit.position, -1, path) || path.status!=UnityEngine.AI.NavMeshPathStatus.PathComplete) continue;
+                if (!UnityEngine.AI.NavMesh.CalculatePath(start, hit.position, UnityEngine.AI.NavMesh.AllAreas, path) || path.status!=UnityEngine.AI.NavMeshPathStatus.PathComplete) continue;
                 // The score is path length plus a small angle penalty plus a pull toward radius
                 // 1.1. For example, length 5, angle 30, radius 1.35 gives 5 + 0.06 + 0.5 = 5.56.
                 Vector3[] corners = path.corners; float length=0; for(int i=1;i<corners.Length;i++) length += Vector3.Distance(corners[i-1],corners[i]); float score=length + Mathf.Abs(angle)*.002f + Mathf.Abs(radius-1.1f)*2; if (score<best) { best=score; result=stand.Position; } }

@@ -52,7 +52,7 @@ namespace Flinch.Mod
             foreach (Vector3 marker in candidates)
             {
                 // The navmesh must lie within 0.65, and within 0.35 vertically, of the marker.
-                if (!NavMesh.SamplePosition(marker, out NavMeshHit navigable, .65f, -1) ||
+                if (!NavMesh.SamplePosition(marker, out NavMeshHit navigable, .65f, NavMesh.AllAreas) ||
                     Mathf.Abs(navigable.position.y - marker.y) > .35f ||
                     !GroundSupport.Floor(navigable.position, .15f, .25f, out GroundPoint grounded)) continue;
                 Vector3 candidate = grounded.Position;
@@ -60,7 +60,7 @@ namespace Flinch.Mod
                 if (players.Any(player => Vector3.Distance(player.transform.position, candidate) < 3.5f ||
                     WorldQueries.Watched(player, candidate + Vector3.up * 2f, candidate + Vector3.up))) continue;
                 if (!navAnchors.Any(anchor => NavMesh.CalculatePath(anchor, navigable.position,
-                        -1, path) && path.status == NavMeshPathStatus.PathComplete)) continue;
+                        NavMesh.AllAreas, path) && path.status == NavMeshPathStatus.PathComplete)) continue;
                 point = candidate;
                 return true;
             }
@@ -72,7 +72,7 @@ namespace Flinch.Mod
             result = default;
             // Navmesh within 1, then floor within 0.4 above to 0.7 below. The result sits 0.01
             // over the floor.
-            if (!NavMesh.SamplePosition(candidate, out NavMeshHit hit, 1f, -1) ||
+            if (!NavMesh.SamplePosition(candidate, out NavMeshHit hit, 1f, NavMesh.AllAreas) ||
                 Mathf.Abs(hit.position.y - candidate.y) > 1f) return false;
             if (!WorldQueries.Raycast(hit.position + Vector3.up * .4f, Vector3.down, 1.1f, out RaycastHit floor))
                 return false;
@@ -101,10 +101,10 @@ namespace Flinch.Mod
                     ? Quaternion.LookRotation(toward) : Quaternion.identity;
                 if (!Clear(navigable, direction)) continue;
                 // If the player is more than 2 from any navmesh, reachability isn't checked.
-                if (NavMesh.SamplePosition(position, out NavMeshHit start, 2f, -1))
+                if (NavMesh.SamplePosition(position, out NavMeshHit start, 2f, NavMesh.AllAreas))
                 {
                     NavMeshPath path = new NavMeshPath();
-                    if (!NavMesh.CalculatePath(start.position, navigable, -1, path) ||
+                    if (!NavMesh.CalculatePath(start.position, navigable, NavMesh.AllAreas, path) ||
                         path.status != NavMeshPathStatus.PathComplete)
                         continue;
                 }
