@@ -191,7 +191,7 @@ public static class StandInLevel
         enable.layer = LayerMask.NameToLayer("Enemy");
         parent.EnableObject = enable;
         Enemy enemy = enable.AddComponent<Enemy>();
-        enemy.Type = (EnemyType)(int)difficulty;
+        enemy.Type = (EnemyType)difficulty;
         enemy.CenterTransform = enemy.KillLookAtTransform = enable.transform;
         enable.AddComponent<EnemyStateSpawn>();
         enable.AddComponent<EnemyStateDespawn>();

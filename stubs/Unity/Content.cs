@@ -25,7 +25,7 @@ namespace UnityEngine.Events
 namespace UnityEngine.SceneManagement
 {
     // The plugin names this namespace in a using line only; there is one scene here.
-    internal static class OneScene
+    internal static class SceneManager
     {
     }
 }

@@ -196,7 +196,7 @@ public class Rigidbody : Component
         w = Freeze(w, RigidbodyConstraints.FreezeRotationX, RigidbodyConstraints.FreezeRotationY,
             RigidbodyConstraints.FreezeRotationZ);
         if (w.sqrMagnitude > 0f)
-            transform.rotation = Quaternion.AngleAxis(w.magnitude * dt * (180f / Mathf.PI), w.normalized)
+            transform.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w.normalized)
                 * transform.rotation;
 
         // The body's own solid colliders give its footprint and bottom; without any, its position does.
