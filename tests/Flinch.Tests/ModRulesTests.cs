@@ -4,12 +4,12 @@ using System.IO;
 using System.Reflection;
 using Flinch.Core;
 using Flinch.Mod;
-using Flinch.Tests.Jobs;
+using Flinch.Tests.Scenarios;
 using UnityEngine;
 
 namespace Flinch.Tests;
 
-/// The rules and error paths the jobs rest on, in the stand-in level with the plugin loaded.
+/// The rules and error paths the scenarios rest on, in the stand-in level with the plugin loaded.
 public class ModRulesTests
 {
     static PlayerAvatar Player => StandInLevel.Player;

@@ -2,7 +2,7 @@ using System.Linq;
 using Flinch.Mod;
 using UnityEngine;
 
-namespace Flinch.Tests.Jobs;
+namespace Flinch.Tests.Scenarios;
 
 public class BodyTests
 {

@@ -3,7 +3,7 @@ using Flinch.Core;
 using Flinch.Mod;
 using UnityEngine;
 
-namespace Flinch.Tests.Jobs;
+namespace Flinch.Tests.Scenarios;
 
 public class CoverTests
 {

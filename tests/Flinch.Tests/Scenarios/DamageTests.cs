@@ -1,7 +1,7 @@
 using Flinch.Mod;
 using UnityEngine;
 
-namespace Flinch.Tests.Jobs;
+namespace Flinch.Tests.Scenarios;
 
 public class DamageTests
 {

@@ -5,7 +5,7 @@ using Flinch.Mod;
 using TMPro;
 using UnityEngine;
 
-namespace Flinch.Tests.Jobs;
+namespace Flinch.Tests.Scenarios;
 
 public class GrabTests
 {

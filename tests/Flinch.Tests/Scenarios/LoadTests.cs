@@ -2,7 +2,7 @@ using System.IO;
 using Flinch.Mod;
 using UnityEngine;
 
-namespace Flinch.Tests.Jobs;
+namespace Flinch.Tests.Scenarios;
 
 public class LoadTests
 {

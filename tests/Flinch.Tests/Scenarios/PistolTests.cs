@@ -1,7 +1,7 @@
 using System.Linq;
 using UnityEngine;
 
-namespace Flinch.Tests.Jobs;
+namespace Flinch.Tests.Scenarios;
 
 public class PistolTests
 {

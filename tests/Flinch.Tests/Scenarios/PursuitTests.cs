@@ -5,7 +5,7 @@ using Flinch.Core;
 using Flinch.Mod;
 using UnityEngine;
 
-namespace Flinch.Tests.Jobs;
+namespace Flinch.Tests.Scenarios;
 
 public class PursuitTests
 {

@@ -9,7 +9,7 @@ using UnityEngine;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace Flinch.Tests.Jobs;
+namespace Flinch.Tests.Scenarios;
 
 /// The plugin as examples/Host loads it: the stand-in level, the chainloader's part and the data beside
 /// Flinch.Mod.dll. The plugin loads once per test process; each test starts a fresh level.
@@ -76,7 +76,7 @@ static class Stage
         return condition();
     }
 
-    /// Runs examples/Host, built beside this project, from a copy of its folder that the change may edit
+    /// Runs examples/Host, built beside this project, from a copy of its folder that the test may edit
     /// first; answers what it printed.
     public static string RunHost(string folder, params string[] words)
     {

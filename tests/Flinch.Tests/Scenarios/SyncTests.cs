@@ -3,7 +3,7 @@ using Flinch.Mod;
 using Photon.Pun;
 using UnityEngine;
 
-namespace Flinch.Tests.Jobs;
+namespace Flinch.Tests.Scenarios;
 
 public class SyncTests
 {
