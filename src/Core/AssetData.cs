@@ -50,7 +50,7 @@ public static class AssetData
             mesh.Vertices = new float[vertices * 8]; mesh.Bones = new int[vertices * 4]; mesh.Weights = new float[vertices * 4];
             for (int v = 0; v < vertices; v++)
             {
-                float[] vals = Floats(r, 8); Array.Copy(vals, 0, mesh.Vertices, v * 8, 8);
+                Array.Copy(Floats(r, 8), 0, mesh.Vertices, v * 8, 8);
                 // Bones are read before meshes, so skin indices can be checked against the
                 // finished skeleton.
                 for (int j = 0; j < 4; j++) { int bone = r.ReadInt32(); if (bone < 0 || bone >= m.Bones.Length) { throw new InvalidDataException("Skin bone index invalid"); } mesh.Bones[v * 4 + j] = bone; }

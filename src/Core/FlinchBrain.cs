@@ -78,7 +78,7 @@ public sealed class FlinchBrain
     private int coverFailures;
     private float lostSight, unreachableTime, retreatRemaining;
     private bool chaseCommitted;
-    public FlinchBrain(Settings? settings = null) => Config = settings ?? new Settings();
+    public FlinchBrain(Settings settings = null) => Config = settings ?? new Settings();
 
     public BrainSnapshot Capture() => new()
     {
@@ -157,7 +157,7 @@ public sealed class FlinchBrain
         else
         {
             retreatRemaining = 0; coverFailures = 0; lostSight = 0;
-            BeginRage(RageCause.Provocation); // Cause set by BeginRage = Provocation
+            BeginRage(RageCause.Provocation);
             SpeedFraction = 0;
         }
     }
@@ -395,8 +395,8 @@ public sealed class FlinchBrain
             RageTime += dt;
             // Time counts while the target is unreachable or lost with no memory. Reaching
             // UnreachableSeconds gives up.
-            bool supported = input.Unreachable || (!visual && !input.HasMemory);
-            unreachableTime = supported ? unreachableTime + dt : 0;
+            bool outOfReach = input.Unreachable || (!visual && !input.HasMemory);
+            unreachableTime = outOfReach ? unreachableTime + dt : 0;
             if (unreachableTime >= Config.UnreachableSeconds) { GiveUp(); return; }
         }
 
