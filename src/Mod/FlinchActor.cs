@@ -595,7 +595,7 @@ namespace Flinch.Mod
                 // agent leaves the mesh.
                 navAnchor = agent.nextPosition;
                 hasNavAnchor = true;
-                groundTrail.Record(K(transform.position), true);
+                groundTrail.Record(ToKnowledgePoint(transform.position), true);
                 ready = true;
                 networkPosition = transform.position;
                 networkRotation = transform.rotation;
@@ -1168,7 +1168,7 @@ namespace Flinch.Mod
             Navigate();
             if (!cartAssistUsed) obstacles.StopCartAssist(Time.fixedDeltaTime);
             bool lifted = Fields.Get<bool>(physical, nameof(EnemyRigidbody.grabbed)) && CanLiftNow();
-            confirmedStall = travelWatch.Tick(K(physicalBody.position),
+            confirmedStall = travelWatch.Tick(ToKnowledgePoint(physicalBody.position),
                 PhysicalTravelAttempt && !RecoveryPaused, Time.fixedDeltaTime);
             // A confirmed stall gives the presence cycle one chance at stuck recovery. On success
             // this step is skipped and stall tracking restarts.
@@ -1412,9 +1412,9 @@ namespace Flinch.Mod
                 stream.SendNext(state.WanderClock);
                 stream.SendNext(duck.Weight);
                 stream.SendNext(knowledge.Id);
-                stream.SendNext(V(knowledge.LastSeen));
+                stream.SendNext(ToVector3(knowledge.LastSeen));
                 stream.SendNext(Mathf.Max(0, Time.time - knowledge.SeenAt));
-                stream.SendNext(V(knowledge.CoverPoint));
+                stream.SendNext(ToVector3(knowledge.CoverPoint));
                 stream.SendNext(Mathf.Max(0, knowledge.CoverUntil - Time.time));
                 stream.SendNext(remembered);
                 stream.SendNext(Mathf.Max(0, Time.time - lastSeen));
@@ -1430,7 +1430,7 @@ namespace Flinch.Mod
                 KnowledgePoint[] groundPoints = groundTrail.Capture();
                 stream.SendNext(groundPoints.Length);
                 foreach (KnowledgePoint point in groundPoints)
-                    stream.SendNext(V(point));
+                    stream.SendNext(ToVector3(point));
                 stream.SendNext(returningToNav);
                 Vector3[] returnRoute = returningToNav
                     ? routeCorners.Skip(pathCursor.Next + 1).ToArray() : Array.Empty<Vector3>();
@@ -1529,7 +1529,7 @@ namespace Flinch.Mod
                 for (int i = 0; i < groundCount; i++)
                 {
                     Vector3 item = (Vector3)stream.ReceiveNext();
-                    if (i < 64) received.Add(K(item));
+                    if (i < 64) received.Add(ToKnowledgePoint(item));
                 }
                 bool remoteReturning = (bool)stream.ReceiveNext();
                 int remoteReturnCount = (int)stream.ReceiveNext();
@@ -1587,9 +1587,9 @@ namespace Flinch.Mod
                 duck.Weight = Mathf.Clamp01(remoteDuck);
                 duck.ApplyColliders();
                 knowledge.Id = knownTarget;
-                knowledge.LastSeen = K(known);
+                knowledge.LastSeen = ToKnowledgePoint(known);
                 knowledge.SeenAt = TargetKnowledge.ObservationTime(Time.time, seenAge, age);
-                knowledge.CoverPoint = K(cover);
+                knowledge.CoverPoint = ToKnowledgePoint(cover);
                 knowledge.CoverUntil = Time.time + coverAge;
                 remembered = stale;
                 lastSeen = TargetKnowledge.ObservationTime(Time.time, staleAge, age);
@@ -1863,7 +1863,7 @@ namespace Flinch.Mod
                 navAnchor = projected;
                 hasNavAnchor = true;
                 agent.nextPosition = projected;
-                groundTrail.Record(K(body), true);
+                groundTrail.Record(ToKnowledgePoint(body), true);
                 // Reaching the mesh ends a backtrack. The route is rebuilt at once from the normal
                 // navmesh.
                 if (returningToNav)
@@ -1871,7 +1871,7 @@ namespace Flinch.Mod
                 returningToNav = freezeGroundTrail = false;
             }
             else if (!freezeGroundTrail)
-                groundTrail.Record(K(body), false);
+                groundTrail.Record(ToKnowledgePoint(body), false);
         }
 
         private bool BuildGroundRoute(Vector3 body, Vector3 destination)
@@ -1908,9 +1908,9 @@ namespace Flinch.Mod
                 List<Vector3> recovery = new() { body };
                 Vector3 previous = body;
                 bool feasible = true;
-                foreach (KnowledgePoint point in groundTrail.Backtrack(K(body)))
+                foreach (KnowledgePoint point in groundTrail.Backtrack(ToKnowledgePoint(body)))
                 {
-                    Vector3 next = V(point);
+                    Vector3 next = ToVector3(point);
                     if (Vector3.Distance(previous, next) < .16f) continue;
                     if (!FloorBridge.Route(previous, next, PhysicsRoot.rotation,
                             out Vector3[] segment, out bool segmentDuck))
@@ -2139,8 +2139,8 @@ namespace Flinch.Mod
             return true;
         }
 
-        private static KnowledgePoint K(Vector3 p) => new(p.x, p.y, p.z);
-        private static Vector3 V(KnowledgePoint p) => new(p.X, p.Y, p.Z);
+        private static KnowledgePoint ToKnowledgePoint(Vector3 p) => new(p.x, p.y, p.z);
+        private static Vector3 ToVector3(KnowledgePoint p) => new(p.X, p.Y, p.Z);
 
         private bool TrackingActive => TrackingActiveAt(Time.time);
 
@@ -2159,7 +2159,7 @@ namespace Flinch.Mod
         {
             if (!TrackingActiveAt(now)) return false;
             PlayerAvatar target = LiveTrackingTarget(now);
-            if (target && knowledge.UpdateTracking(knowledge.Id, K(CoverReach.Point(target)), now))
+            if (target && knowledge.UpdateTracking(knowledge.Id, ToKnowledgePoint(CoverReach.Point(target)), now))
             {
                 Vector3 delta = target.transform.position - remembered;
                 // The route is rebuilt when the tracked player moves more than 0.35 m or changes
@@ -2213,10 +2213,10 @@ namespace Flinch.Mod
             // cover is not yet known, or when the relevant point moved more than 0.35 m.
             bool exactCoverChanged = !samePlayer
                 || (CoverReach.Hidden(player) && !knowledge.CoverKnown(Time.time))
-                || Vector3.Distance(CoverReach.Hidden(player) ? V(knowledge.CoverPoint) : remembered,
+                || Vector3.Distance(CoverReach.Hidden(player) ? ToVector3(knowledge.CoverPoint) : remembered,
                     player3d) > .35f;
-            if (solidContact) knowledge.RecordGrab(id, K(player3d), Time.time, true, CoverReach.Hidden(player));
-            else knowledge.See(id, K(player3d), Time.time, true);
+            if (solidContact) knowledge.RecordGrab(id, ToKnowledgePoint(player3d), Time.time, true, CoverReach.Hidden(player));
+            else knowledge.See(id, ToKnowledgePoint(player3d), Time.time, true);
             remembered = player.transform.position;
             lastSeen = Time.time;
             encounterTarget = player;
@@ -2275,10 +2275,10 @@ namespace Flinch.Mod
                 // A hidden player is never recognized by sight. Knowledge.Hide decides whether
                 // their cover spot is remembered, and the approach then starts from their last
                 // navmesh position as an inspection only.
-                if (hidden && knowledge.Hide(id, K(CoverReach.Point(player)), Time.time, focusedVision))
+                if (hidden && knowledge.Hide(id, ToKnowledgePoint(CoverReach.Point(player)), Time.time, focusedVision))
                 {
                     passiveHidden = true;
-                    shelterPoint = V(knowledge.CoverPoint);
+                    shelterPoint = ToVector3(knowledge.CoverPoint);
                     coverApproachPoint = lastTargetNav;
                     coverApproachKnown = true;
                     coverInspectionOnly = true;
@@ -2321,7 +2321,7 @@ namespace Flinch.Mod
                         (p.transform.position - PhysicsRoot.position).sqrMagnitude).First();
                 targetId = visibleTarget.photonView.ViewID;
                 bool front = Vector3.Dot(PhysicsRoot.forward, (WorldQueries.Eye(visibleTarget) - head).normalized) > .5f;
-                knowledge.See(targetId, K(CoverReach.Point(visibleTarget)), Time.time, front);
+                knowledge.See(targetId, ToKnowledgePoint(CoverReach.Point(visibleTarget)), Time.time, front);
                 remembered = visibleTarget.transform.position;
                 lastSeen = Time.time;
                 encounterTarget = visibleTarget;
@@ -2342,7 +2342,7 @@ namespace Flinch.Mod
                 knowledge.Id)))
             { knowledge.Forget(); hasCoverMemory = false; }
             passiveHidden = hasCoverMemory;
-            shelterPoint = hasCoverMemory ? V(knowledge.CoverPoint) : shelterPoint;
+            shelterPoint = hasCoverMemory ? ToVector3(knowledge.CoverPoint) : shelterPoint;
             bool chasingCover = brain.ForcedPursuit || brain.Capture().ChaseCommitted;
             // A remembered hiding player becomes the low target only while the brain is committed
             // to pursuit.
@@ -2350,10 +2350,10 @@ namespace Flinch.Mod
                 ? SemiFunc.PlayerAvatarGetFromPhotonID(knowledge.Id) : null;
             if (lowTarget && CoverReach.Detect(PhysicsRoot, lowTarget, out Vector3 liveCover))
             {
-                Vector3 previousCover = V(knowledge.CoverPoint);
+                Vector3 previousCover = ToVector3(knowledge.CoverPoint);
                 // A cover spot that moves more than 0.25 m forces a replan. During Chase the
                 // approach point is also dropped so a new one is chosen.
-                if (knowledge.ObserveCover(knowledge.Id, K(liveCover), Time.time, true)
+                if (knowledge.ObserveCover(knowledge.Id, ToKnowledgePoint(liveCover), Time.time, true)
                     && Vector3.Distance(previousCover, liveCover) > .25f)
                 {
                     coverPlanAt = 0;
@@ -2364,7 +2364,7 @@ namespace Flinch.Mod
                     }
                 }
             }
-            if (hasCoverMemory) lowPoint = V(knowledge.CoverPoint);
+            if (hasCoverMemory) lowPoint = ToVector3(knowledge.CoverPoint);
         }
 
         /// <summary>
@@ -2881,7 +2881,7 @@ namespace Flinch.Mod
                     navAnchor = recoveredNav.position;
                     hasNavAnchor = true;
                 }
-                groundTrail.Record(K(physical.transform.position), true);
+                groundTrail.Record(ToKnowledgePoint(physical.transform.position), true);
             }
             present = true;
             SetVisual(true);
