@@ -69,7 +69,7 @@ namespace Flinch.Mod
         private float gazeUntil;
         private float gazeProvokerUntil;
         private float lastStuckCheck;
-        private float searchStuckSince;
+        private float searchStuckChecks;
         private Vector3 searchLastPosition;
         private CoverReach cover;
         private AuthoredAttackPose attackPose;
@@ -251,10 +251,10 @@ namespace Flinch.Mod
             Vector3 eye = WorldQueries.Eye(player);
             Vector3 toFlinch = motion.Map["head"].position - eye;
             float distance = toFlinch.magnitude;
-            bool visiblySpawned = distance < 1.8f && WorldQueries.Clear(eye, motion.Map["head"].position);
-            bool quietMovement = visiblySpawned && motion.DistanceMoved > 0.001f && snapshot.State != State.Observe
+            bool closeInView = distance < 1.8f && WorldQueries.Clear(eye, motion.Map["head"].position);
+            bool quietMovement = closeInView && motion.DistanceMoved > 0.001f && snapshot.State != State.Observe
                 && Vector3.Dot(WorldQueries.Forward(player), toFlinch.normalized) < -0.2f;
-            bool appearing = visiblySpawned && appeared && !CoverReach.Hidden(player)
+            bool appearing = closeInView && appeared && !CoverReach.Hidden(player)
                 && WorldQueries.WatchedFromFront(player, motion.Map["head"].position,
                     PhysicsRoot.position + Vector3.up * 1.2f, PhysicsRoot);
             if (surprise.Tick(Time.deltaTime, quietMovement, appearing))
@@ -662,13 +662,13 @@ namespace Flinch.Mod
                     perceptionAt = Time.time + .08f;
                     Perceive();
                 }
-                bool listenerDead = deathAt >= 0 || Fields.Get<bool>(health, "dead");
+                bool dead = deathAt >= 0 || Fields.Get<bool>(health, "dead");
                 // Health reported death without BeginDeath having run. The start is back-dated by
                 // the current state time.
-                if (listenerDead && deathAt < 0)
+                if (dead && deathAt < 0)
                     deathAt = Time.time - brain.StateTime;
                 Fields.Set(enemy, nameof(Enemy.Stunned),
-                    stun.stunTimer > 0f || (listenerDead && SemiFunc.IsMasterClientOrSingleplayer()));
+                    stun.stunTimer > 0f || (dead && SemiFunc.IsMasterClientOrSingleplayer()));
                 // Freeze and teleport timers are counted down here each frame and floored at zero.
                 Fields.Set(enemy, nameof(Enemy.FreezeTimer),
                     Mathf.Max(0f, Fields.Get<float>(enemy, nameof(Enemy.FreezeTimer)) - Time.deltaTime));
@@ -680,31 +680,27 @@ namespace Flinch.Mod
                     Provoke(grab.playerGrabbing[0].playerAvatar, true);
                 UpdateTracking(Time.time);
                 // Checks the variant after the current one. XOR 1 flips 0 and 1.
-                bool startedCurrentAttack = CanStartMovingStrike(visibleTarget, brain.AttackVariant ^ 1, out Vector3 moving);
+                bool inReach = CanStartMovingStrike(visibleTarget, brain.AttackVariant ^ 1, out Vector3 moving);
                 bool provoked = Time.time < provokedUntil;
-                (bool searchCover, bool hunting, bool lookReady, bool lookSettled) cover = PlanCover(Time.time);
-                bool elevatedCover = cover.searchCover;
-                bool huntedCover = cover.hunting;
-                bool lookingReady = cover.lookReady;
-                bool lookingSettled = cover.lookSettled;
-                bool runningHome = brain.State == State.Chase && brain.SpeedFraction > 1f
+                (bool searchCover, bool hunting, bool lookReady, bool lookSettled) = PlanCover(Time.time);
+                bool runningChase = brain.State == State.Chase && brain.SpeedFraction > 1f
                     && Time.time - lastSeen < 6f
                     && Vector3.ProjectOnPlane(PhysicsRoot.position - before, Vector3.up).magnitude > .002f;
                 bool patrolMotion = brain.State == State.Idle
                     && Vector3.ProjectOnPlane(PhysicsRoot.position - before, Vector3.up).magnitude > .001f;
                 bool coverContact = PlayerBody.OpenLowTarget(visibleTarget);
-                // Sight-based decisions are held back while a strike can start, while a cover look
-                // is ready, and for 1.1 s after real route progress toward the same target.
-                bool currentSightValid = !startedCurrentAttack && !lookingReady
+                // The target counts as unreachable except while a strike can start, while a cover
+                // look is ready, and for 1.1 s after real route progress toward the same target.
+                bool unreachable = !inReach && !lookReady
                     && (progressTarget != knowledge.Id || Time.time >= progressUntil);
                 brain.Tick(Time.deltaTime,
                     new Flinch.Core.Perception(visibleCount, watched,
-                        startedCurrentAttack, provoked,
-                        Time.time - lastSeen < 6f || elevatedCover,
-                        stun.stunTimer > 0f || lifted, listenerDead,
-                        elevatedCover, lookingReady, passiveHidden,
-                        runningHome, patrolMotion, huntedCover, lookingSettled,
-                        coverContact, currentSightValid));
+                        inReach, provoked,
+                        Time.time - lastSeen < 6f || searchCover,
+                        stun.stunTimer > 0f || lifted, dead,
+                        searchCover, lookReady, passiveHidden,
+                        runningChase, patrolMotion, hunting, lookSettled,
+                        coverContact, unreachable));
                 snapshot = brain.Capture();
                 displayPhase = brain.StateTime;
                 if (snapshot.State == State.UnderAttack)
@@ -726,7 +722,7 @@ namespace Flinch.Mod
                     if (snapshot.StateTime < .14f)
                         coverStrikePoint = lowPoint;
                 }
-                enemy.CurrentState = listenerDead
+                enemy.CurrentState = dead
                     ? (EnemyState)11
                     : stun.stunTimer > 0f || lifted
                         ? (EnemyState)9
@@ -734,7 +730,7 @@ namespace Flinch.Mod
                 // On the first frame of an attack the point found by the moving-strike check is
                 // used. It keeps being re-aimed until 32% of the authored attack, then stays
                 // fixed.
-                if (startedCurrentAttack && snapshot.State == State.Attack && snapshot.StateTime < Time.deltaTime)
+                if (inReach && snapshot.State == State.Attack && snapshot.StateTime < Time.deltaTime)
                     attackPoint = moving;
                 else if (snapshot.State == State.Attack && AuthoredPhase(State.Attack, snapshot.StateTime) < .32f
                     && CanStartMovingStrike(visibleTarget, snapshot.AttackVariant, out Vector3 current))
@@ -758,8 +754,7 @@ namespace Flinch.Mod
             motion.StateTime = phase;
             motion.Panic = snapshot.GroupAlarm;
             motion.AttackVariant = snapshot.AttackVariant;
-            Vector3 currentPosition = physical.transform.position;
-            Vector3 delta = currentPosition - before;
+            Vector3 delta = physical.transform.position - before;
             delta.y = 0f;
             motion.DistanceMoved = delta.magnitude;
             previousPhysicalPosition = physical.transform.position;
@@ -917,13 +912,13 @@ namespace Flinch.Mod
             bool sidestepping = CoverSidestepping(body);
             // In these states the body holds position. InspectUnder only moves while sidestepping
             // to its approach point, and RoamBurst only after 55% of its state time.
-            bool pausedToThink = state == State.Exhausted || state == State.Stunned
+            bool holdingPosition = state == State.Exhausted || state == State.Stunned
                 || state == State.Dead || state == State.LookUnder
                 || state == State.UnderAttack || state == State.Attack
                 || state == State.Startle
                 || (state == State.InspectUnder && !sidestepping)
                 || (state == State.RoamBurst && brain.StateTime < .55f);
-            bool stopped = observing || pausedToThink || state == State.RageTransition;
+            bool stopped = observing || holdingPosition || state == State.RageTransition;
             agent.isStopped = stopped;
             physical.rotationSpeedIdle = observing ? 0 : 3;
             physical.rotationSpeedChase = observing ? 0 : 4;
@@ -1055,15 +1050,15 @@ namespace Flinch.Mod
                 Vector3 direction = Vector3.zero;
                 // Each entry is the length from the body to a later corner, ignoring the first
                 // 0.32 m of height. Corner (3, 0.5, 4) away gives sqrt(9 + 16 + 0.18²) ≈ 5.0.
-                float[] legSpeeds = new float[Mathf.Max(0, routeCorners.Length - 1)];
-                for (int i = 0; i < legSpeeds.Length; i++)
+                float[] legLengths = new float[Mathf.Max(0, routeCorners.Length - 1)];
+                for (int i = 0; i < legLengths.Length; i++)
                 {
                     Vector3 leg = routeCorners[i + 1] - body;
                     float vertical = Mathf.Max(0f, Mathf.Abs(leg.y) - .32f);
-                    legSpeeds[i] = Mathf.Sqrt(leg.x * leg.x + leg.z * leg.z + vertical * vertical);
+                    legLengths[i] = Mathf.Sqrt(leg.x * leg.x + leg.z * leg.z + vertical * vertical);
                 }
                 // Corner 0 is the route start, so the cursor result is offset by one.
-                int corner = pathCursor.Advance(legSpeeds,
+                int corner = pathCursor.Advance(legLengths,
                     Mathf.Max(.02f, agent.stoppingDistance), floorBridge ? .24f : .22f) + 1;
                 RecordRouteProgress(body, destination, corner);
                 if (corner < routeCorners.Length)
@@ -1084,9 +1079,9 @@ namespace Flinch.Mod
                         out Vector3 facedStance);
                 if (snapReady)
                 {
-                    Vector3 force = PlayerBody.Aim(livePursuit);
-                    FaceTarget(force, Time.fixedDeltaTime);
-                    Vector3 toward = Vector3.ProjectOnPlane(force - body, Vector3.up);
+                    Vector3 aimPoint = PlayerBody.Aim(livePursuit);
+                    FaceTarget(aimPoint, Time.fixedDeltaTime);
+                    Vector3 toward = Vector3.ProjectOnPlane(aimPoint - body, Vector3.up);
                     Vector3 forward = toward.normalized;
                     // When a strike stance is already reachable, forward speed is capped at 1.6
                     // m/s and at 4 times the distance beyond 0.75 m. At 1.0 m that gives 1.0 m/s,
@@ -1204,8 +1199,8 @@ namespace Flinch.Mod
             // For 0.35 s after damage, upward launch speed is capped at 1.2 m/s.
             if (Time.time < damageBraceUntil && physicalBody.linearVelocity.y > 1.2f)
             {
-                Vector3 loaded = physicalBody.linearVelocity;
-                physicalBody.linearVelocity = new Vector3(loaded.x, 1.2f, loaded.z);
+                Vector3 velocity = physicalBody.linearVelocity;
+                physicalBody.linearVelocity = new Vector3(velocity.x, 1.2f, velocity.z);
             }
         }
 
@@ -1223,17 +1218,17 @@ namespace Flinch.Mod
                 // Counts whole seconds without moving 0.15 m. After more than 3 such checks the
                 // current point is marked visited so another is chosen.
                 if (Vector3.Distance(body, searchLastPosition) < .15f && !arrived)
-                    searchStuckSince++;
+                    searchStuckChecks++;
                 else
-                    searchStuckSince = 0;
+                    searchStuckChecks = 0;
                 lastStuckCheck = Time.time;
                 searchLastPosition = body;
-                if (searchStuckSince > 3f)
+                if (searchStuckChecks > 3f)
                 {
                     if (SearchRoute.IsSelected(patrolPointId))
                         searchRoute.Visit(patrolPointId, Time.time);
                     patrolAt = 0;
-                    searchStuckSince = 0;
+                    searchStuckChecks = 0;
                 }
             }
             if (Time.time < patrolAt && SearchRoute.IsSelected(patrolPointId))
@@ -1501,7 +1496,7 @@ namespace Flinch.Mod
                 Vector3 low = (Vector3)stream.ReceiveNext();
                 Vector3 attack = (Vector3)stream.ReceiveNext();
                 int soul = (int)stream.ReceiveNext();
-                bool justSpawned = (bool)stream.ReceiveNext();
+                bool remoteSoulSpawned = (bool)stream.ReceiveNext();
                 snap.AttackVariant = (int)stream.ReceiveNext();
                 snap.CoverFailures = (int)stream.ReceiveNext();
                 snap.LostSight = (float)stream.ReceiveNext();
@@ -1512,12 +1507,12 @@ namespace Flinch.Mod
                 int knownTarget = (int)stream.ReceiveNext();
                 Vector3 known = (Vector3)stream.ReceiveNext();
                 float seenAge = (float)stream.ReceiveNext();
-                Vector3 cover = (Vector3)stream.ReceiveNext();
-                float coverAge = (float)stream.ReceiveNext();
+                Vector3 coverPoint = (Vector3)stream.ReceiveNext();
+                float coverRemaining = (float)stream.ReceiveNext();
                 Vector3 stale = (Vector3)stream.ReceiveNext();
                 float staleAge = (float)stream.ReceiveNext();
                 int avoided = (int)stream.ReceiveNext();
-                float avoidedAge = (float)stream.ReceiveNext();
+                float avoidRemaining = (float)stream.ReceiveNext();
                 float death = (float)stream.ReceiveNext();
                 float anchorAge = (float)stream.ReceiveNext();
                 bool remoteAnchor = (bool)stream.ReceiveNext();
@@ -1546,7 +1541,7 @@ namespace Flinch.Mod
                 bool remoteSeeking = (bool)stream.ReceiveNext();
                 Vector3 remoteSeek = (Vector3)stream.ReceiveNext();
                 float seekRemaining = (float)stream.ReceiveNext();
-                Vector3 liveGround = (Vector3)stream.ReceiveNext();
+                Vector3 remoteTargetNav = (Vector3)stream.ReceiveNext();
                 bool remoteApproachKnown = (bool)stream.ReceiveNext();
                 Vector3 remoteApproach = (Vector3)stream.ReceiveNext();
                 float remoteLook = (float)stream.ReceiveNext();
@@ -1583,20 +1578,20 @@ namespace Flinch.Mod
                     return;
                 // Transit delay in seconds, never negative. It is added to every age below, so a
                 // sight 0.5 s old sent with 0.1 s latency becomes 0.6 s old locally.
-                float age = (float)System.Math.Max(0, PhotonNetwork.Time - info.SentServerTime);
+                float latency = (float)System.Math.Max(0, PhotonNetwork.Time - info.SentServerTime);
                 duck.Weight = Mathf.Clamp01(remoteDuck);
                 duck.ApplyColliders();
                 knowledge.Id = knownTarget;
                 knowledge.LastSeen = ToKnowledgePoint(known);
-                knowledge.SeenAt = TargetKnowledge.ObservationTime(Time.time, seenAge, age);
-                knowledge.CoverPoint = ToKnowledgePoint(cover);
-                knowledge.CoverUntil = Time.time + coverAge;
+                knowledge.SeenAt = TargetKnowledge.ObservationTime(Time.time, seenAge, latency);
+                knowledge.CoverPoint = ToKnowledgePoint(coverPoint);
+                knowledge.CoverUntil = Time.time + coverRemaining;
                 remembered = stale;
-                lastSeen = TargetKnowledge.ObservationTime(Time.time, staleAge, age);
+                lastSeen = TargetKnowledge.ObservationTime(Time.time, staleAge, latency);
                 avoidedTarget = avoided;
-                avoidTargetUntil = Time.time + avoidedAge;
+                avoidTargetUntil = Time.time + avoidRemaining;
                 deathAt = death >= 0 ? Time.time - death : -1f;
-                knowledge.AnchorAt = TargetKnowledge.ObservationTime(Time.time, anchorAge, age);
+                knowledge.AnchorAt = TargetKnowledge.ObservationTime(Time.time, anchorAge, latency);
                 hasNavAnchor = remoteAnchor;
                 navAnchor = remoteAnchorValue;
                 groundTrail.Restore(received);
@@ -1620,17 +1615,17 @@ namespace Flinch.Mod
                 lowPoint = low;
                 attackPoint = attack;
                 soulValue = soul;
-                soulSpawned = justSpawned;
+                soulSpawned = remoteSoulSpawned;
                 seeking = remoteSeeking;
                 seekPoint = remoteSeek;
                 searchUntil = Time.time + seekRemaining;
                 SetPresence(remotePresent);
-                lastTargetNav = liveGround;
+                lastTargetNav = remoteTargetNav;
                 coverApproachKnown = remoteApproachKnown;
                 coverApproachPoint = remoteApproach;
                 coverLookAt = remoteLook >= 0 ? Time.time - remoteLook : -1f;
                 noisePoint = noise;
-                sounds.Restore(Time.time, remainingInvestigation, soundAge + age,
+                sounds.Restore(Time.time, remainingInvestigation, soundAge + latency,
                     soundVolume, nonAudioTime, scanRemaining);
                 soundScanYaw = scanYaw;
                 soundRouteKnown = false;
@@ -1766,10 +1761,10 @@ namespace Flinch.Mod
         {
             Vector3 flatten = Vector3.ProjectOnPlane(target - physicalBody.position, Vector3.up);
             if (flatten.sqrMagnitude < .01f || dt <= 0f) return;
-            Vector3 utility = flatten.normalized;
-            steering.Plan(physicalBody.position, physicalBody.rotation, ref utility,
-                duck.Weight, brain.Enraged, dt, out Quaternion angular);
-            transform.rotation = angular;
+            Vector3 direction = flatten.normalized;
+            steering.Plan(physicalBody.position, physicalBody.rotation, ref direction,
+                duck.Weight, brain.Enraged, dt, out Quaternion facing);
+            transform.rotation = facing;
         }
 
         private Vector3[] routeCorners = Array.Empty<Vector3>();
@@ -1881,13 +1876,13 @@ namespace Flinch.Mod
                 return true;
             pathAt = Time.time + .35f;
             floorBridge = false;
-            bool anchorOnMesh = GroundSupport.NavProjection(destination, out Vector3 destinationNav);
+            bool destinationOnMesh = GroundSupport.NavProjection(destination, out Vector3 destinationNav);
             NavMeshPath path = new();
             bool solved = hasNavAnchor && NavMesh.CalculatePath(navAnchor,
-                anchorOnMesh ? destinationNav : destination, NavMesh.AllAreas, path);
+                destinationOnMesh ? destinationNav : destination, NavMesh.AllAreas, path);
             // Order of preference: full navmesh path, direct floor bridge ending within 0.45 m of
             // the destination height, trail backtrack, partial navmesh path.
-            if (onNavSurface && anchorOnMesh && solved && path.status == NavMeshPathStatus.PathComplete)
+            if (onNavSurface && destinationOnMesh && solved && path.status == NavMeshPathStatus.PathComplete)
             {
                 routeCorners = PhysicalPath.Widen(path.corners);
                 pathCursor.Reset();
@@ -2134,7 +2129,7 @@ namespace Flinch.Mod
             }
             // Without a navmesh path, a floor bridge must end within 0.25 m of the stance height.
             if (!FloorBridge.Route(body, floor.Position, rotation, out Vector3[] route,
-                    out bool duck) || Mathf.Abs(route[^1].y - floor.Position.y) > .25f) return false;
+                    out _) || Mathf.Abs(route[^1].y - floor.Position.y) > .25f) return false;
             stance = floor.Position;
             return true;
         }
