@@ -46,8 +46,8 @@ public sealed class AuthoredAttackPose(FlinchMotion motion)
     /// </summary>
     private int sequence = -1;
 
-    /// <summary>Blend factor for the transition back to walk on attack exit.</summary>
-    private float exitBlend;
+    /// <summary>Seconds left of the eased transition back to walk on attack exit.</summary>
+    private float exitEaseTime;
 
     /// <summary>
     /// Heights below the target's Y at which to probe for cover, tried in order; the final 0 probes
@@ -103,9 +103,9 @@ public sealed class AuthoredAttackPose(FlinchMotion motion)
         {
             tracking = false;
             motion.UnplantedFoot = null;
-            // These states drop the exit blend at once, so the arms are not eased back.
-            if (state is State.Observe or State.Dead or State.Stunned) exitBlend = 0f;
-            else if (exitBlend > 0f)
+            // These states drop the exit easing at once, so the arms are not eased back.
+            if (state is State.Observe or State.Dead or State.Stunned) exitEaseTime = 0f;
+            else if (exitEaseTime > 0f)
             {
                 // For up to 0.24 s after leaving the attack, each arm bone may move at most 360
                 // deg/s away from its previous-frame rotation.
@@ -115,12 +115,12 @@ public sealed class AuthoredAttackPose(FlinchMotion motion)
                     var bone = motion.Map[limb + side];
                     bone.localRotation = Quaternion.RotateTowards(motion.PreviousRotation(bone), bone.localRotation, 360f * dt);
                 }
-                exitBlend = Mathf.Max(0f, exitBlend - dt);
+                exitEaseTime = Mathf.Max(0f, exitEaseTime - dt);
             }
             return;
         }
         // This is re-armed on every attack frame, so the exit easing always gets the full 0.24 s.
-        exitBlend = 0.24f;
+        exitEaseTime = 0.24f;
 
         var root = motion.Visual.parent;
         // Alternate sides by variant.
@@ -232,15 +232,15 @@ public sealed class AuthoredAttackPose(FlinchMotion motion)
             pelvis.position += Vector3.up * (lift * Ease(0.12f, 0.38f, phase) * (1f - recover));
         }
         // Wind-up hand position in root space. In raised mode, its height depends on the variant.
-        var targetPos = root.TransformPoint(new Vector3(sideSign * (throughOpening ? 0.48f : raised ? 0.67f : 0.95f),
+        var windupHand = root.TransformPoint(new Vector3(sideSign * (throughOpening ? 0.48f : raised ? 0.67f : 0.95f),
             raised ? variant == 0 ? 1.65f : 1.25f : 1.7f,
             raised ? -0.18f : -0.28f));
         if (raised)
         {
-            targetPos.y = Mathf.Max(root.position.y + 1.75f, lockedTarget.y + 0.2f);
-            targetPos += root.forward * 0.33f;
+            windupHand.y = Mathf.Max(root.position.y + 1.75f, lockedTarget.y + 0.2f);
+            windupHand += root.forward * 0.33f;
         }
-        if (throughOpening) targetPos.y = Mathf.Max(sillHeight + 0.16f, lockedTarget.y + 0.12f);
+        if (throughOpening) windupHand.y = Mathf.Max(sillHeight + 0.16f, lockedTarget.y + 0.12f);
 
         // ======= Strike: aim at target =======
         var aimPoint = lockedTarget;
@@ -253,7 +253,7 @@ public sealed class AuthoredAttackPose(FlinchMotion motion)
         {
             // The strike ends short of the aim point, pulled back along the aim direction.
             var strikeEnd = aimPoint - aimDir.normalized * (throughOpening ? 0.30f : raised ? 0.14f : 0.30f);
-            var towards = Vector3.Lerp(hand.position, targetPos, windup);
+            var towards = Vector3.Lerp(hand.position, windupHand, windup);
             towards = Vector3.Lerp(towards, strikeEnd, strike);
             towards += root.right * (-sideSign * (throughOpening ? 0.12f : raised ? 0.35f : 0.6f) * sweep) * (1f - recover);
             if (raised) towards.y = Mathf.Max(towards.y, lockedTarget.y + 0.1f * strike * (1f - recover));

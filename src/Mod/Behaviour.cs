@@ -62,8 +62,8 @@ public sealed class BodySteering
         {
             // Pressed straight into a wall: try a short step along the
             // velocity first, otherwise back out.
-            var tangent = velocity.normalized * 0.28f;
-            var stepped = WallSafety.Move(body, current, tangent, duck);
+            var step = velocity.normalized * 0.28f;
+            var stepped = WallSafety.Move(body, current, step, duck);
             // 0.0324 is 0.18 squared, so the step must cover at least 0.18 m of the 0.28 m tried.
             if ((stepped - body).sqrMagnitude >= 0.0324f
                 && WallSafety.ClearStepPose(stepped, current, duck))
